@@ -1,0 +1,6 @@
+namespace Pelsara.App.Messages;
+
+/// <summary>
+/// Broadcast when virtual disk data changes.
+/// </summary>
+public record VirtualDisksChanged(bool Loading);

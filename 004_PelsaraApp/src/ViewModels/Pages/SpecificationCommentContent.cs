@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Pelsara.App.ViewModels.Pages;
+
+public partial class SpecificationCommentContent : ObservableObject
+{
+    /// <summary>
+    /// Bound to the comment editor so edits raise change notifications.
+    /// </summary>
+    [ObservablePropertyAttribute]
+    private string _comment = "";
+}
