@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -6,6 +7,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Pelsara.StateDb.Sqlite.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(StateDbContext))]
+    [Migration("20250601000000_InitialCreate")]
     public partial class InitialCreate : Migration
     {
     }

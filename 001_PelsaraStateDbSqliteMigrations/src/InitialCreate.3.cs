@@ -15,6 +15,14 @@ namespace Pelsara.StateDb.Sqlite.Migrations
             // principal table CatletSpecificationVersionVariant must exist before this table is
             // created.
             migrationBuilder.CreateTable(
+                name: "CatletSpecificationVersionVariant",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_CatletSpecificationVersionVariant", x => x.Id));
+
+            migrationBuilder.CreateTable(
                 name: "CatletSpecificationVersionVariantGenes",
                 columns: table => new
                 {
@@ -41,6 +49,13 @@ namespace Pelsara.StateDb.Sqlite.Migrations
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Cascade);
                 });
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(name: "CatletSpecificationVersionVariantGenes");
+            migrationBuilder.DropTable(name: "CatletSpecificationVersionVariant");
         }
     }
 }
