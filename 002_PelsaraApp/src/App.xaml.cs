@@ -69,6 +69,7 @@ namespace Pelsara.App
                     switch (m.Type)
                     {
                         case ApplicationMessageType.Exit:
+                        case ApplicationMessageType.AppShutDown:
                             // shutdown the application, if there is a request
                             dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -92,6 +93,7 @@ namespace Pelsara.App
                             }));
                             return;
 
+                        case ApplicationMessageType.Elevate:
                         case ApplicationMessageType.Restart:
                             // restart the application with elevated privileges
                             var state = m.Payload as StartupAppState ?? new StartupAppState();
@@ -151,6 +153,11 @@ namespace Pelsara.App
                             }
 
 
+                            return;
+                        case ApplicationMessageType.WebView2Installed:
+                            // A new process picks up the freshly installed WebView2 runtime.
+                            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true });
+                            dispatcher.BeginInvoke(new Action(Shutdown));
                             return;
                         case ApplicationMessageType.Deactivated:
                         case ApplicationMessageType.Activated:

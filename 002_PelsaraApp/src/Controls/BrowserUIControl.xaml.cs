@@ -263,8 +263,8 @@ public partial class BrowserUIControl : IRecipient<PageStateChanged>, IBridgeOwn
     {
         var info = _accountService?.Account;
         return new AccountInfoData(
-            _accountService?.Status == AccountStatus.LoggedIn,
-            _accountService?.Status == AccountStatus.NoTenant,
+            _accountService?.Status == AccountStatus.SignedIn,
+            _accountService?.Status == AccountStatus.SigningIn,
             info?.DisplayName, info?.Email, info?.UserId,
             _settings?.AnalyticsOptOut ?? false);
     }

@@ -13,13 +13,13 @@ using CommunityToolkit.Mvvm.Messaging;
 using Dbosoft.MVVM;
 using Dbosoft.MVVM.Accessors;
 using Pelsara.App.IPC;
-using Pelsara.App.Model;
+using Pelsara.App.Replication;
 using Pelsara.App.Services;
 using Pelsara.App.Services.BackgroundSync;
 using Pelsara.App.Services.Account;
-using Pelsara.App.Setup;
+using Pelsara.App.Rpc;
 using Pelsara.App.ViewModels;
-using Pelsara.App.ViewModels.Status;
+using Pelsara.App.ViewModels.ViewData.Installations;
 using Pelsara.App.ViewSelectors;
 using Pelsara.IdentityModel.Clients;
 using Microsoft.Extensions.Configuration;
@@ -41,7 +41,7 @@ using Environment = System.Environment;
 namespace Pelsara.App.Framework;
 /// <summary>
 /// Builds the host and SimpleInjector container. A "/background" argument, or the startup task id,
-/// makes this the pipe-server instance, and the foreground instance instead registers the pipe
+/// makes this the holder instance, and the foreground instance instead registers the topic
 /// decorators.
 /// </summary>
 public class Bootstrapper : IBootstrapper
@@ -147,16 +147,17 @@ public class Bootstrapper : IBootstrapper
                 {
                     setup.AddLogging();
                     setup.AddHostedService<SystemStateBackgroundWatcher>();
-                    // Only the background instance hosts the pipe server. Foreground instances run
+                    // Only the background instance hosts the holder server. Foreground instances run
                     // the UI watchers instead.
                     if (!background)
                     {
                         setup.AddHostedService<PelsaraClientsBackgroundWatcher>();
                         setup.AddHostedService<CatletsBackgroundWatcher>();
+                        setup.AddHostedService<HolderConnectionHost>();
                     }
                     else
                     {
-                        setup.AddHostedService<PelsaraAppPipeServer>();
+                        setup.AddHostedService<HolderRpcServer>();
                     }
                 });
             });
@@ -169,7 +170,7 @@ public class Bootstrapper : IBootstrapper
         container.RegisterInstance<IApplicationStateService>(state);
         container.RegisterInstance(UserInfo.CurrentUserInfo());
         container.RegisterInstance(new PackageInfo(packageName, appVersion));
-        container.RegisterSingleton<IInterProcessConnectionPool, InterProcessConnectionPool>();
+        container.RegisterSingleton<UiDispatch>();
 
         container.RegisterSingleton<IMessenger>(() => WeakReferenceMessenger.Default);
 
@@ -179,12 +180,39 @@ public class Bootstrapper : IBootstrapper
 
         container.RegisterSingleton<IEnvironment, ClientEnvironment>();
         // Decorators wrap the services registered above. The background instance keeps the plain
-        // services because it is the one answering pipe requests.
+        // services because it is the one answering holder requests.
         if (!background)
         {
-            container.RegisterDecorator<ISystemInfoService, PipeSystemInfoDecorator>(Lifestyle.Singleton);
-            container.RegisterDecorator<IProductInfoService, PipeProductInfoDecorator>(Lifestyle.Singleton);
-            container.RegisterDecorator<IModulesInfoService, PipeModuleInfoDecorator>(Lifestyle.Singleton);
+            container.RegisterSingleton<ITopicRegistry, TopicRegistry>();
+            container.RegisterSingleton<ReplicatedTopicStore>();
+            container.RegisterSingleton<IHolderClientCallback, ClientCallback>();
+            container.RegisterSingleton<IHolderLauncher, HolderProcessLauncher>();
+            container.RegisterSingleton<IHolderConnection, HolderConnection>();
+            container.RegisterDecorator<ISystemInfoService, TopicSystemInfoService>(Lifestyle.Singleton);
+            container.RegisterDecorator<IProductInfoService, TopicProductInfoService>(Lifestyle.Singleton);
+            container.RegisterDecorator<IModulesInfoService, TopicModulesInfoService>(Lifestyle.Singleton);
+            container.RegisterDecorator<IOperationMonitorService, TopicOperationMonitorService>(Lifestyle.Singleton);
+        }
+        else
+        {
+            container.RegisterSingleton<IHolderConnection, NullHolderConnection>();
+            container.RegisterSingleton<IHolderBroadcaster, HolderBroadcaster>();
+            container.RegisterSingleton<OperationsTopicPublisher>();
+            // The topics the holder serves, fed by the plain info services.
+            container.RegisterSingleton<ITopicRegistry>(() =>
+            {
+                var registry = new TopicRegistry();
+                var systemInfo = container.GetInstance<ISystemInfoService>();
+                var products = container.GetInstance<IProductInfoService>();
+                var modules = container.GetInstance<IModulesInfoService>();
+                registry.Add(new TopicAuthority<SystemInfo>(TopicNames.SystemInfo,
+                    (_, ct) => systemInfo.UpdateSystemInformation(ct), registry));
+                registry.Add(new TopicAuthority<ProductState[]>(TopicNames.ProductState,
+                    async (kind, ct) => await products.UpdateInstallState(kind == TopicRefreshKind.Local, ct) ?? [], registry));
+                registry.Add(new TopicAuthority<ProductState[]>(TopicNames.ModuleState,
+                    (kind, ct) => modules.UpdatePsModulesState(kind == TopicRefreshKind.Local, ct), registry));
+                return registry;
+            });
         }
 
         // Registers the same instance that is read below for the saved app state.

@@ -162,7 +162,7 @@ public class PelsaraZeroNetworkService(ILogger<PelsaraZeroNetworkService> logger
             // Messages are returned even on failure so the caller can show everything the tool
             // printed.
             return new ProviderImportResult(success, messages,
-                Error: success ? null : errorMessage,
+                ErrorMessage: success ? null : errorMessage,
                 ExitCode: exitCode);
         }
         finally

@@ -53,7 +53,7 @@ internal class PowershellScriptHost : IPowershellScriptHost
             {
                 Key = key,
                 Message = message,
-                Type = InstallationMessageType.Task
+                Type = InstallationMessageType.Message
             });
         };
 
@@ -67,7 +67,7 @@ internal class PowershellScriptHost : IPowershellScriptHost
             {
                 Key = key,
                 Message = message,
-                Type = InstallationMessageType.Task
+                Type = InstallationMessageType.Message
             });
         };
 
@@ -100,7 +100,7 @@ internal class PowershellScriptHost : IPowershellScriptHost
             {
                 Key = lastProgressKey,
                 Message = lastProgressMessage,
-                Type = InstallationMessageType.Task,
+                Type = InstallationMessageType.Progress,
                 Progress = percentage
             });
         };

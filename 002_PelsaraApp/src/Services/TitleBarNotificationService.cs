@@ -23,8 +23,7 @@ public class TitleBarNotificationService
             
         var notification = new TitleBarNotification(_presenter)
         {
-            Title = title,
-            Content =  message,
+            Title = $"{title} {message}",
             Appearance = appearance,
             Icon = icon,
             Timeout = timeout

@@ -168,13 +168,13 @@ public partial class ShellView :
         var icon = item.Icon switch
         {
             IconType.Home => SymbolRegular.Home24,
-            IconType.Folder => SymbolRegular.Board20,
-            IconType.Catlet => SymbolRegular.Image24,
-            IconType.Network => SymbolRegular.SlideTextSparkle24,
-            IconType.Project => SymbolRegular.Cube24,
-            IconType.Gene => SymbolRegular.Circle24,
-            IconType.Setting => SymbolRegular.Settings24,
-            IconType.Task => SymbolRegular.AppGeneric24,
+            IconType.Volumes => SymbolRegular.Board20,
+            IconType.Catlets => SymbolRegular.Image24,
+            IconType.Identities => SymbolRegular.SlideTextSparkle24,
+            IconType.Projects => SymbolRegular.Cube24,
+            IconType.Genes => SymbolRegular.Circle24,
+            IconType.Settings => SymbolRegular.Settings24,
+            IconType.Apps => SymbolRegular.AppGeneric24,
 
             _ => throw new ArgumentOutOfRangeException()
         };
@@ -189,7 +189,7 @@ public partial class ShellView :
 
         // Catlet items swap the symbol for a 16x16 bitmap, which is set after the constructor has
         // already used the symbol.
-        if (item.Icon == IconType.Catlet)
+        if (item.Icon == IconType.Catlets)
             // Custom icon for catlet
             navViewItem.Icon = new ImageIcon { SnapsToDevicePixels = true, Height=16, Width = 16, Source = new BitmapImage(new Uri("pack://application:,,,/Assets/catlet_icon_64_white.png"))};
         return navViewItem;

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Azure;
 using Pelsara.ComputeClient;
 using Pelsara.ComputeClient.Models;
+using Operation = Pelsara.ComputeClient.Models.Operation;
 
 namespace Pelsara.App.Extensions;
 

@@ -78,7 +78,7 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
         string currentClientId)
     {
         var catletOps = pendingOperations
-            .Where(op => op.CatletOperationType == CatletOperationType.CatletOperation
+            .Where(op => op.CatletOperationType != CatletOperationType.Other
                          && op.CredentialsId == currentClientId)
             .ToArray();
 

@@ -7,7 +7,7 @@ namespace Pelsara.App.Services;
 
 /// <summary>
 /// Stores the settings in a JSON file in the given directory and serializes
-/// concurrent processes with a mutex named by <c>pelsara-app-settings/{scope}</c>.
+/// concurrent processes with a mutex named by <c>pelsara-app-settings-{scope}</c>.
 /// </summary>
 public sealed class FileSettingsBackend : ISettingsBackend
 {
@@ -29,7 +29,7 @@ public sealed class FileSettingsBackend : ISettingsBackend
     public FileSettingsBackend(string directory, string scope)
     {
         _filePath = Path.Combine(directory, "settings.json");
-        _mutexName = $"pelsara-app-settings/{scope}";
+        _mutexName = $"pelsara-app-settings-{scope}";
     }
 
     public IReadOnlyDictionary<string, string> Load()

@@ -132,3 +132,16 @@ public class IdentityClientOperationService : IIdentityClientOperationService
             lookup.GetEndpoint("compute", credentials.Configuration)?.ToString() ?? "");
     }
 }
+
+public interface IIdentityClientOperationService
+{
+    Task<IdentityClient.Models.ClientWithSecret> CreateClient(
+        string name, IReadOnlyList<string> scopes, bool isSuperAdmin, CancellationToken cancellationToken);
+
+    Task<IdentityClient.Models.Client> UpdateClient(
+        string id, string name, IReadOnlyList<string> scopes, CancellationToken cancellationToken);
+
+    Task DeleteClient(string id, CancellationToken cancellationToken);
+    Task<IdentityClient.Models.ClientWithSecret> RotateKey(string id, CancellationToken cancellationToken);
+    ConnectionEndpoints GetCurrentEndpoints();
+}

@@ -145,7 +145,7 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
     {
         private readonly AtomHashMap<string, ComputeOperation> _pendingOperations;
         private readonly AtomHashMap<string, ComputeOperation> _completedOperations;
-        private readonly Atom<HashSet<string>> _trackedOperations;
+        private readonly Atom<LanguageExt.HashSet<string>> _trackedOperations;
         private Timer? _trackingTimer;
         private readonly object _timerLock;
 
@@ -170,9 +170,9 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
             _environment = environment;
             _logger = logger;
             _messenger = messenger;
-            _pendingOperations = AtomHashMap<string, ComputeOperation>.Empty;
-            _completedOperations = AtomHashMap<string, ComputeOperation>.Empty;
-            _trackedOperations = Atom(HashSet<string>.Empty);
+            _pendingOperations = LanguageExt.AtomHashMap<string, ComputeOperation>.Empty;
+            _completedOperations = LanguageExt.AtomHashMap<string, ComputeOperation>.Empty;
+            _trackedOperations = Atom(LanguageExt.HashSet<string>.Empty);
             _timerLock = new object();
             _pollGate = new SemaphoreSlim(1, 1);
         }
@@ -576,7 +576,7 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
         {
             // A missing Resources list becomes an empty array. Resource types are matched by name,
             // and any name not listed maps to Other.
-            var resources = (operation.Resources ?? Array.Empty<Pelsara.ComputeClient.Models.OperationResource>())
+            var resources = (operation.Resources ?? System.Array.Empty<Pelsara.ComputeClient.Models.OperationResource>())
                 .Map(x => new Models.OperationResource(
                         x.ResourceType.ToString() switch
                         {
@@ -647,13 +647,13 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
             return CatletOperationType.Other;
         }
 
-        private static Models.OperationTaskInfo[] ExtractTaskInfo(Operation operation)
+        private static OperationTaskInfo[] ExtractTaskInfo(Operation operation)
         {
             // Null or empty task lists give an empty array.
             if (operation.Tasks == null || !operation.Tasks.Any())
                 return [];
 
-            return operation.Tasks.Select(task => new Models.OperationTaskInfo(
+            return operation.Tasks.Select(task => new OperationTaskInfo(
                 task.Id,
                 task.Name,
                 task.DisplayName,

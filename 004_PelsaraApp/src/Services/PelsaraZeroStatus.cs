@@ -53,6 +53,8 @@ public static class PelsaraZeroStatus
         }
     }
 
+    public static bool IsRunning(ILogger? log = null) => GetRunningProcessId(log) is not null;
+
     public static string? GetRunningExePath(ILogger? log = null)
     {
         var pid = GetRunningProcessId(log);

@@ -7,6 +7,7 @@ using Azure;
 using Pelsara.App.Extensions;
 using Pelsara.ComputeClient;
 using Pelsara.ComputeClient.Models;
+using Operation = Pelsara.ComputeClient.Models.Operation;
 using Pelsara.ConfigModel.Json;
 using Pelsara.ConfigModel.Networks;
 using Microsoft.Extensions.Logging;

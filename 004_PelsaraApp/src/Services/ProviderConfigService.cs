@@ -59,7 +59,7 @@ public class ProviderConfigService : IProviderConfigService
                     BridgeName: p.BridgeName,
                     SwitchName: p.SwitchName,
                     Adapters: p.Adapters ?? Array.Empty<string>(),
-                    PrimarySubnet: (p.Subnets ?? Array.Empty<NetworkProviderSubnet>())
+                    PrimaryCidr: (p.Subnets ?? Array.Empty<NetworkProviderSubnet>())
                         .FirstOrDefault()?.Network,
                     SubnetCount: (p.Subnets ?? Array.Empty<NetworkProviderSubnet>()).Length))
                 .ToArray();

@@ -173,10 +173,10 @@ public sealed class HolderRpcServer(
                     _operationsPublisher,
                     _messenger,
                     _broadcaster,
-                    () => _broadcaster.AddSession(sessionId, callback),
+                    () => _broadcaster.AddSession(sessionId, callback, rpc.Dispose),
                     _logger);
 
-                rpc.AddLocalRpcTarget<IHolderRpc>(target);
+                rpc.AddLocalRpcTarget<IHolderRpc>(target, null);
                 rpc.StartListening();
 
                 _logger.LogTrace("Holder client {id} connected", sessionId);

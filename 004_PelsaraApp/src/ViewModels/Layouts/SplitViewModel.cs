@@ -9,7 +9,7 @@ namespace Pelsara.App.ViewModels.Layouts;
 /// Hosts two child views and reports readiness for an in transition only once both children are
 /// ready.
 /// </summary>
-public class SplitViewModel : ViewModelBase, IContentView
+public class SplitViewModel : ViewModelBase, IContentView, ITransitioningView
 {
     public SplitViewModel(IMessenger messenger) : base(messenger)
     {

@@ -11,7 +11,6 @@ using Pelsara.App.ViewModels.Account;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using System.Windows;
-using Pelsara.ClientRuntime.Configuration.Models;
 
 namespace Pelsara.App.ViewModels.Pages;
 
@@ -96,7 +95,7 @@ public class DashboardViewModel : PageViewModel, IRecipient<CurrentPelsaraClient
         switch (command)
         {
             case "install-hyperv":
-                Messenger.Send(new GotoPathMessage(["apps", "install"]));
+                Messenger.Send(new GotoPathMessage(["apps", "install-hyperv"]));
                 break;
             case "complete_setup":
                 CompleteSetup();

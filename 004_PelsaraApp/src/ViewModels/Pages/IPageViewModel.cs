@@ -14,7 +14,7 @@ public interface IPageViewModel : IViewModel, IViewDataProvider
 
     string? Instance { get; }
     bool ShowHeader { get; }
-    IPageViewModel GetChildView( string page, object? state);
+    IPageViewModel? GetChildView( string page, object? state);
 
     IPageViewModel? CurrentChildView { get; set; }
 
@@ -29,6 +29,6 @@ public interface IViewDataProvider
 {
     object? GetViewData();
 
-    void HandleCommand(string command, string data);
+    void HandleCommand(string command, string? data);
 
 }

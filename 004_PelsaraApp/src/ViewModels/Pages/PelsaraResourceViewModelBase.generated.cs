@@ -4,7 +4,6 @@ using Pelsara.App.Messages;
 using Pelsara.App.Services;
 using Pelsara.App.ViewModels.Pages.Catlets;
 using Pelsara.App.ViewModels.ViewData.PelsaraData;
-using Pelsara.ClientRuntime.Configuration.Clients;
 using Pelsara.IdentityModel.Clients;
 using Microsoft.Extensions.Logging;
 using Dbosoft.MVVM;
@@ -17,7 +16,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Pelsara.App.ViewModels.Utilities;
 using System.Collections.Generic;
 
 namespace Pelsara.App.ViewModels.Pages;

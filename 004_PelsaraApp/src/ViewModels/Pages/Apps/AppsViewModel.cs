@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using Dbosoft.MVVM;
-using Dbosoft.MVVM.Abstractions;
 using Pelsara.App.Messages;
 using Pelsara.App.Services;
 using Pelsara.App.ViewModels.ViewData.Installations;

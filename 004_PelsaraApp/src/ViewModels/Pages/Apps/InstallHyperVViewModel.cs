@@ -85,7 +85,7 @@ public class InstallHyperVViewModel : InstallationViewModel
             {
                 // The elevated process reads the next page back through the restart state in
                 // OnActivated, so the flow resumes where it left off.
-                RestartElevated(restartArguments: new RestartState{NextPage = NextPage});
+                RestartElevated(state: new RestartState{NextPage = NextPage});
                 return;
             }
 
@@ -291,7 +291,7 @@ return $needsRestart", new Dictionary<string, object>(), false);
             DispatcherPriority.Background);
 
         // A state always exists after this line, so callers can use SetStep on it.
-        InstallationState ??= new InstallationState(InstallationStep.None, []);
+        InstallationState ??= new InstallationState(InstallationStep.None, [], 0.0);
 
         // While a reboot is pending, the installed flags are not final, so the step is left
         // unchanged.

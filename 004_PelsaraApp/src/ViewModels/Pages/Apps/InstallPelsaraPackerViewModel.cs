@@ -69,7 +69,7 @@ public partial class InstallPelsaraPackerViewModel : InstallationViewModel
             {
                 Messenger.Send(new InstallationModeMessage(true));
                 await RefreshInstallationState();
-                await RunProductInstallation("packer", Resources.Install_pelsara_packer_ps1);
+                await RunProductInstallation("packer", InstallationScripts.PackerScript, false);
 
                 if (InstallationState is { HasError: false })
                 {
@@ -127,7 +127,7 @@ public partial class InstallPelsaraPackerViewModel : InstallationViewModel
     {
         var info = await _systemInfoService.UpdateSystemInformation(CancellationToken);
 
-        var productStates = await _productInfoService.UpdateInstallState(refresh: true, CancellationToken);
+        var productStates = await _productInfoService.UpdateInstallState(localState: true, CancellationToken);
         // This is null when no product is named "pelsara-packer".
         Product = productStates.FirstOrDefault(p => p.Name == "pelsara-packer");
 

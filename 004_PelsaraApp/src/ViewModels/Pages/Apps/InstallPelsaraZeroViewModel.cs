@@ -118,7 +118,7 @@ public partial class InstallPelsaraZeroViewModel: InstallationViewModel
                     Messenger.Send(new InstallationModeMessage(true, false));
                     // Keeps an existing state so messages from an earlier run survive; only the
                     // first run starts at Prepare.
-                    InstallationState ??= new InstallationState(InstallationStep.Prepare);
+                    InstallationState ??= new InstallationState(InstallationStep.Prepare, [], 0.0);
 
                     var systemInfo = await _systemInfoService.GetCachedSystemInfo(CancellationToken);
 
@@ -134,7 +134,7 @@ public partial class InstallPelsaraZeroViewModel: InstallationViewModel
                     // pending restart move the step to Complete or Restart first.
                     await RefreshInstallationState();
 
-                    await RunProductInstallation("zero", InstallScripts.InstallPelsaraZero, true);
+                    await RunProductInstallation("zero", InstallationScripts.ZeroScript, true);
 
 
                     await RefreshInstallationState();

@@ -8,6 +8,7 @@ using Pelsara.ComputeClient.Models;
 using Pelsara.ConfigModel.Catlets;
 using Pelsara.ConfigModel.Json;
 using Pelsara.ConfigModel.Variables;
+using VariableType = Pelsara.ConfigModel.Variables.VariableType;
 using Pelsara.IdentityModel.Clients;
 using Microsoft.Extensions.Logging;
 using System;
@@ -18,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace Pelsara.App.ViewModels.Pages.Catlets;
 
-public abstract class CatletConfigViewModelBase(
+public abstract partial class CatletConfigViewModelBase(
     IMessenger messenger,
     ILogger logger,
     IEnvironment environment,
@@ -130,7 +131,7 @@ public abstract class CatletConfigViewModelBase(
                         {
                             CorrelationId = Guid.NewGuid()
                         }, CancellationToken))
-                    .WaitForCompletionAsync(opClient, CancellationToken, eop =>
+                    .WaitForCompletionAsync<CatletConfigOperationResult>(opClient, CancellationToken, eop =>
                         { ParentResolveError = eop.StatusMessage; });
 
 
@@ -154,7 +155,7 @@ public abstract class CatletConfigViewModelBase(
                         CorrelationId = Guid.NewGuid(),
                         ShowSecrets = false
                     }, localToken))
-                .WaitForCompletionAsync(opClient,
+                .WaitForCompletionAsync<CatletConfigOperationResult>(opClient,
                     localToken, eop => { ParentResolveError = eop.StatusMessage; });
 
             var expandedConfig = expandResult?.Configuration;

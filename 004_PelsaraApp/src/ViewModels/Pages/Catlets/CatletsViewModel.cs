@@ -124,7 +124,7 @@ public class CatletsViewModel : PelsaraResourceViewModelBase<ObservableCatlet>,
     protected override ComputeOperation[] FilterPendingOperations(ComputeOperation[] operations)
     {
         return operations
-            .Filter(x => x.CatletOperationType != CatletOperationType.Other)
+            .Where(x => x.CatletOperationType != CatletOperationType.Other)
             .ToArray();
     }
 
@@ -157,7 +157,7 @@ public class CatletsViewModel : PelsaraResourceViewModelBase<ObservableCatlet>,
             "new-catlet" => NewCatletVM(),
             "edit-catlet" => EditCatletVM(),
             "specs" => _viewModelFactory.CreateViewModel<SpecificationsViewModel>(),
-            _ => base.GetChildView(page, state)
+            _ => base.CreateChildView(page, state)
         };
     }
 
@@ -279,7 +279,7 @@ public class CatletsViewModel : PelsaraResourceViewModelBase<ObservableCatlet>,
 
         ShowConfirmationDialog(
             title: mode == CatletStopMode.Shutdown ? "Shutdown Catlet" : "Power Off Catlet",
-            message: message,
+            content: message,
             confirmResponse: new StopCatletConfirmedMessage
             {
                 CatletId = catletId,

@@ -17,7 +17,6 @@ using Pelsara.App.ViewModels.Operations;
 using Pelsara.ComputeClient.Models;
 using Pelsara.ConfigModel;
 using Pelsara.ConfigModel.Catlets;
-using Pelsara.ConfigModel.Catlets.Validation;
 using Pelsara.ConfigModel.Json;
 using Pelsara.ConfigModel.Yaml;
 using Pelsara.GenePool.Client;
@@ -664,7 +663,7 @@ public partial class NewCatletViewModel : CatletConfigViewModelBase,
             var architectures = SelectedArchitectures.Length > 0 ? SelectedArchitectures : null;
 
             var op = await _specificationOperationService.CreateAsync(
-                projectId, CatletSource, "application/yaml", architectures, name: null, CancellationToken);
+                projectId, CatletSource, "application/yaml", architectures, comment: null, CancellationToken);
 
             _settings.HasCreatedCatlets = true;
 

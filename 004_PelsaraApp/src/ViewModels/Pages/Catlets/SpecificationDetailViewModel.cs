@@ -237,7 +237,7 @@ public class SpecificationDetailViewModel : PelsaraDetailViewModelBase,
         {
             "version" => CreateVersionVM(),
             "new-catlet" => CreateEditVM(),
-            _ => base.GetChildView(page, state),
+            _ => base.CreateChildView(page, state),
         };
 
         IPageViewModel CreateVersionVM()

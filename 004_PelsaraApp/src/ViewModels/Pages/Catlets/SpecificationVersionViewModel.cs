@@ -102,7 +102,7 @@ public class SpecificationVersionViewModel(
         return page switch
         {
             "variant" => CreateVariantVM(),
-            _ => base.GetChildView(page, state)
+            _ => base.CreateChildView(page, state)
         };
     }
 

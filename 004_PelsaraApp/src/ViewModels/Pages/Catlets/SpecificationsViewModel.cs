@@ -127,7 +127,7 @@ public class SpecificationsViewModel : PelsaraClientViewModelBase,
         {
             "spec" => CreateSpecDetailVM(),
             "new-catlet" => CreateWizardVM(),
-            _ => base.GetChildView(page, state)
+            _ => base.CreateChildView(page, state)
         };
     }
 

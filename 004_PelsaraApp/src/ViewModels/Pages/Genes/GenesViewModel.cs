@@ -155,7 +155,7 @@ public class GenesViewModel : PelsaraResourceViewModelBase<ObservableGene>,
         return page switch
         {
             "gene" => CreateGeneDetailVM(),
-            _ => base.GetChildView(page, state)
+            _ => base.CreateChildView(page, state)
         };
 
         IPageViewModel CreateGeneDetailVM()

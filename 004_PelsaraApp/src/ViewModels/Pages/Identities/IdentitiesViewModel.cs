@@ -10,7 +10,6 @@ using Dbosoft.MVVM;
 using Pelsara.App.Messages;
 using Pelsara.App.Services;
 using Pelsara.App.ViewModels.ViewData.PelsaraData;
-using Dbosoft.MVVM.Abstractions;
 using Pelsara.IdentityClient.Models;
 using Microsoft.Extensions.Logging;
 using Client = Pelsara.IdentityClient.Models.Client;
@@ -88,7 +87,7 @@ namespace Pelsara.App.ViewModels.Pages.Identities
                 "new-client" => _viewModelFactory.CreateViewModel<NewIdentityClientViewModel>(),
                 "edit-client" => CreateEditVM(),
                 "client" => CreateClientDetailVM(),
-                _ => base.GetChildView(page, state),
+                _ => base.CreateChildView(page, state),
             };
 
             IPageViewModel CreateEditVM()
@@ -177,8 +176,8 @@ namespace Pelsara.App.ViewModels.Pages.Identities
                 new DeleteIdentityClientsConfirmedMessage(),
                 "Delete",
                 "Cancel",
-                templateKey: "BulkDeleteTemplate",
-                validate: obj =>
+                contentTemplateKey: "BulkDeleteTemplate",
+                canConfirm: obj =>
                 {
                     // The dialog stays open while this returns false; an invalid entry is marked
                     // so the template can show the error.

@@ -121,10 +121,10 @@ public class NewIdentityClientViewModel : PelsaraClientViewModelBase,
                     ComputeEndpoint = endpoints.ComputeEndpoint,
                     IsCreated = true
                 },
-                onAcceptMessage: new ClientSecretDialogClosed(),
-                cancelText: "",
-                acceptText: "Done",
-                contentTemplateName: "ShowClientSecretTemplate");
+                confirmResponse: new ClientSecretDialogClosed(),
+                closeButtonText: "",
+                primaryButtonText: "Done",
+                contentTemplateKey: "ShowClientSecretTemplate");
             // The finally block still runs after this return, clearing the creating flag while the
             // dialog stays open.
             return;

@@ -113,8 +113,8 @@ public class PelsaraClientDetailViewModel : PelsaraDrillDetailViewModelBase,
             new DeleteIdentityClientsConfirmedMessage(),
             "Delete",
             "Cancel",
-            templateKey: "BulkDeleteTemplate",
-            validateButtonPress: obj =>
+            contentTemplateKey: "BulkDeleteTemplate",
+            canConfirm: obj =>
             {
                 if (obj is not DeleteIdentityClientsContent dialogData) return false;
                 if (dialogData.IsValid) return true;
@@ -218,7 +218,7 @@ public class PelsaraClientDetailViewModel : PelsaraDrillDetailViewModelBase,
                 },
                 new ClientSecretDialogClosed(),
                 "", "Done",
-                templateKey: "ShowClientSecretTemplate");
+                contentTemplateKey: "ShowClientSecretTemplate");
         }
         catch (System.Exception e)
         {

@@ -144,7 +144,7 @@ public class ProjectsViewModel : PelsaraResourceViewModelBase<ObservableProject>
         {
             "new-project" => _vmFactory.CreateViewModel<NewProjectViewModel>(),
             "project" => CreateProjectDetailVM(),
-            _ => base.GetChildView(page, state)
+            _ => base.CreateChildView(page, state)
         };
     }
 

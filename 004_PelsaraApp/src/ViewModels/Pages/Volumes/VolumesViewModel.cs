@@ -172,7 +172,7 @@ public class VolumesViewModel : PelsaraResourceViewModelBase<ObservableVirtualDi
         {
             "new-virtual-disk" => _viewModelFactory.CreateViewModel<NewVirtualDiskViewModel>(),
             "disk" => CreateDiskDetailVM(),
-            _ => base.GetChildView(page, state)
+            _ => base.CreateChildView(page, state)
         };
     }
 

@@ -17,4 +17,5 @@ public enum InstallationMessageType
 {
     Progress,
     Error,
+    Message,
 }

@@ -1,0 +1,8 @@
+namespace Pelsara.App.Core.Network;
+
+public enum BondMode
+{
+    ActiveBackup,
+    BalanceSlb,
+    BalanceTcp
+}

@@ -1,0 +1,7 @@
+namespace Pelsara.App.Core.Network;
+
+public enum BridgeHostIpMode
+{
+    Disabled,
+    Dhcp
+}

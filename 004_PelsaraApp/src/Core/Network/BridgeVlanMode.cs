@@ -1,0 +1,8 @@
+namespace Pelsara.App.Core.Network;
+
+public enum BridgeVlanMode
+{
+    Access,
+    NativeUntagged,
+    NativeTagged
+}

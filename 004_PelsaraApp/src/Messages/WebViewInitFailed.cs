@@ -1,0 +1,6 @@
+namespace Pelsara.App.Messages;
+
+/// <summary>
+/// Sent when the embedded browser could not be initialized.
+/// </summary>
+public record WebViewInitFailed;

@@ -1,0 +1,9 @@
+namespace Pelsara.App.Models;
+
+public enum ComputeResourceType
+{
+    Catlet,
+    Volume,
+    CatletSpecification,
+    Other
+}

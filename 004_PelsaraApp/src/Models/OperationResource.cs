@@ -1,0 +1,3 @@
+namespace Pelsara.App.Models;
+
+public record OperationResource(ComputeResourceType ResourceType, string ResourceId);

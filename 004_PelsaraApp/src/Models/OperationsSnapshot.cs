@@ -1,0 +1,6 @@
+namespace Pelsara.App.Models;
+
+/// <summary>
+/// Payload of the per-connection operations topic.
+/// </summary>
+public record OperationsSnapshot(ComputeOperation[] Pending, ComputeOperation[] Completed);

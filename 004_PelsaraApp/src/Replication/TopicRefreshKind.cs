@@ -1,0 +1,7 @@
+namespace Pelsara.App.Replication;
+
+public enum TopicRefreshKind
+{
+    Local,
+    Online
+}

@@ -1,0 +1,8 @@
+namespace Pelsara.App.Rpc;
+
+public enum HolderConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected
+}

@@ -1,0 +1,6 @@
+namespace Pelsara.App.Rpc;
+
+public interface IHolderLauncher
+{
+    void TryLaunch();
+}

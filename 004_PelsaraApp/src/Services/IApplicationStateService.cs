@@ -1,0 +1,7 @@
+namespace Pelsara.App.Services;
+
+public interface IApplicationStateService
+{
+    bool BackgroundTaskRunning { get; }
+    bool PelsaraUpdateActivation { get; }
+}

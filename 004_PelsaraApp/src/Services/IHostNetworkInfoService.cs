@@ -1,0 +1,6 @@
+namespace Pelsara.App.Services;
+
+public interface IHostNetworkInfoService
+{
+    Task<HostNetworkInfo> GetHostNetworkInfo(CancellationToken cancellationToken);
+}
