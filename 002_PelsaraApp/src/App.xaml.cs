@@ -70,6 +70,8 @@ namespace Pelsara.App
                     {
                         case ApplicationMessageType.Exit:
                         case ApplicationMessageType.AppShutDown:
+                        // The WebView2 installer was only started: close, so the next start finds the runtime.
+                        case ApplicationMessageType.WebView2Installed:
                             // shutdown the application, if there is a request
                             dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -153,11 +155,6 @@ namespace Pelsara.App
                             }
 
 
-                            return;
-                        case ApplicationMessageType.WebView2Installed:
-                            // A new process picks up the freshly installed WebView2 runtime.
-                            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true });
-                            dispatcher.BeginInvoke(new Action(Shutdown));
                             return;
                         case ApplicationMessageType.Deactivated:
                         case ApplicationMessageType.Activated:

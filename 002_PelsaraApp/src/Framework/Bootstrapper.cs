@@ -226,6 +226,7 @@ public class Bootstrapper : IBootstrapper
 
         container.RegisterSingleton<IConnectionManagementService, ConnectionManagementService>();
         container.RegisterSingleton<IComputeApiVersionService, ComputeApiVersionService>();
+        container.RegisterSingleton<IConfigOptionsService, ConfigOptionsService>();
         container.RegisterSingleton<ICatletReaderService, CatletReaderService>();
         container.RegisterSingleton<ICatletOperationService, CatletOperationService>();
         container.RegisterSingleton<ICatletDeploymentService, CatletDeploymentService>();

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using CommunityToolkit.Mvvm.Messaging;
@@ -96,19 +95,6 @@ public abstract class PageViewModel : ViewModelBase, IPageViewModel
 
     public virtual void HandleCommand(string command, string? data)
     {
-        switch (command)
-        {
-            case "restart-computer":
-                try
-                {
-                    Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { CreateNoWindow = true });
-                }
-                catch (Exception ex)
-                {
-                    OnError(ex);
-                }
-                break;
-        }
     }
 
     /// <summary>

@@ -46,6 +46,20 @@ public abstract partial class InstallationViewModel(
         _cancellationTokenSource.Cancel();
     }
 
+    public override void HandleCommand(string command, string? data)
+    {
+        if (command != "restart-computer")
+            return;
+        try
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown.exe", "/r /t 0") { CreateNoWindow = true });
+        }
+        catch (Exception ex)
+        {
+            OnError(ex);
+        }
+    }
+
     protected void PrepareRestartAppState(string pageName)
     {
         var state = new StartupAppState
