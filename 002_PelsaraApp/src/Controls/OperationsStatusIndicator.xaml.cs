@@ -5,7 +5,7 @@ namespace Pelsara.App.Controls;
 public partial class OperationsStatusIndicator : UserControl
 {
     /// <summary>
-    /// Loads the markup, which declares the user control with no child content.
+    /// Loads the markup, which declares the status toggle and the operations popup.
     /// </summary>
     public OperationsStatusIndicator()
     {

@@ -14,6 +14,7 @@ public class NavigationTests
     {
         ["home"] = typeof(DashboardViewModel), ["genes"] = typeof(GenesViewModel),
         ["projects"] = typeof(ProjectsViewModel), ["apps"] = typeof(AppsViewModel),
+        ["settings"] = typeof(SettingsViewModel),
     };
 
     /// <summary>ShellView's walk: the section page, then one child per segment, the state to the last.</summary>
@@ -31,6 +32,9 @@ public class NavigationTests
     [InlineData(typeof(InstallPelsaraZeroViewModel), "install-hyperv", null, "apps/install-hyperv", typeof(InstallHyperVViewModel))]
     [InlineData(typeof(GenesViewModel), "open_gene", "gene-1", "genes/gene", typeof(GeneDetailViewModel))]
     [InlineData(typeof(ProjectsViewModel), "new_project", null, "projects/new-project", typeof(NewProjectViewModel))]
+    [InlineData(typeof(SettingsViewModel), "open_new_connection", null, "settings/new-connection", typeof(NewConnectionViewModel))]
+    [InlineData(typeof(AppsViewModel), "install-zero", null, "apps/install-pelsara-zero", typeof(InstallPelsaraZeroViewModel))]
+    [InlineData(typeof(AppsViewModel), "install-packer", null, "apps/install-pelsara-packer", typeof(InstallPelsaraPackerViewModel))]
     public void A_page_command_reaches_the_child_page_the_path_names(Type source, string command, string? data,
         string path, Type target)
     {

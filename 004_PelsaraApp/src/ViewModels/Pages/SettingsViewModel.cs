@@ -156,6 +156,9 @@ public class SettingsViewModel(
             case "open_pelsara_zero_settings":
                 NavigateToChildView("network-providers", null);
                 break;
+            case "open_new_connection":
+                NavigateToChildView("new-connection", null);
+                break;
             default:
                 base.HandleCommand(command, data);
                 break;

@@ -119,6 +119,14 @@ public partial class AppsViewModel : PageViewModel, IRecipient<SystemStateChange
                     NavigateToChildView("install-pelsara-powershell", null);
                     break;
 
+                case "install-zero":
+                    NavigateToChildView("install-pelsara-zero", null);
+                    break;
+
+                case "install-packer":
+                    NavigateToChildView("install-pelsara-packer", null);
+                    break;
+
                 default:
                     base.HandleCommand(command, data);
                     break;
