@@ -29,19 +29,19 @@ internal sealed partial class ComputeServer
     {
         if (!Regex.IsMatch(name ?? "", "^[a-z0-9]([a-z0-9-]{0,48}[a-z0-9])?$"))
             throw ComputeErrors.BadRequest("name", "The project name must be 1 to 50 lowercase letters, digits or hyphens and may not start or end with a hyphen.");
+        // A name taken when asked belongs to a project the caller cannot see: its operation is not
+        // readable.
+        bool taken;
+        lock (_lock) taken = FindProject(name!) is not null;
         return Run(clientId, "CreateProjectCommand", $"Create project '{name}'", op =>
         {
-            if (FindProject(name!) is { } taken)
-            {
-                // The name belongs to a project the caller cannot see: its operation is not readable.
-                op.Hidden = true;
-                throw new OperationFailedException($"Project '{taken.Name}' already exists.");
-            }
+            if (FindProject(name!) is { } other)
+                throw new OperationFailedException($"Project '{other.Name}' already exists.");
             var project = new ProjectRec(name!);
             project.Members.Add(new ProjectMemberRole { Id = NewId(), MemberId = clientId, RoleId = Roles.First().Key, RoleName = Roles.First().Value });
             _projects.Add(project);
             op.Res(ResourceType.Project, project.Id);
-        });
+        }, taken);
     }
 
     public Operation DeleteProject(string clientId, string id)

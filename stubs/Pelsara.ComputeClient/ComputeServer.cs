@@ -1,6 +1,7 @@
 // Stand-in for the Pelsara.ComputeClient package, written for this repo: a plain in-memory compute
-// server, one per endpoint for the life of the process. Each change runs at once and is kept as an
-// Operation that reads Running when returned and Completed (or Failed) when read again.
+// server, one per endpoint for the life of the process. Each change is kept as an Operation that
+// reads Running when returned and at its first read; the next read does its work and ends it
+// Completed (or Failed). Cancelling a running one ends it Cancelled without doing its work.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -78,6 +79,9 @@ internal sealed partial class ComputeServer
         public DateTimeOffset Created { get; } = DateTimeOffset.UtcNow;
         public DateTimeOffset? Ended { get; set; }
         public OperationStatus Status { get; set; } = OperationStatus.Completed;
+        /// <summary>The work still to do; null once the operation has ended.</summary>
+        public Action<OpRec>? Work { get; set; }
+        public int Reads { get; set; }
         public string? Message { get; set; }
         public OperationResult? Result { get; set; }
         public bool Hidden { get; set; }
@@ -93,31 +97,42 @@ internal sealed partial class ComputeServer
 
     // ---- operations ----
 
-    private Operation Run(string clientId, string task, string display, Action<OpRec> work)
+    private Operation Run(string clientId, string task, string display, Action<OpRec> work, bool hidden = false)
     {
         lock (_lock)
         {
-            var op = new OpRec(clientId, task, display);
+            var op = new OpRec(clientId, task, display) { Work = work, Hidden = hidden };
             op.Log($"{display} started.");
-            try
-            {
-                work(op);
-                op.Log($"{display} completed.");
-            }
-            catch (OperationFailedException e)
-            {
-                op.Status = OperationStatus.Failed;
-                op.Message = e.Message;
-                op.Log(e.Message);
-            }
-            op.Ended = DateTimeOffset.UtcNow;
             _ops[op.Id] = op;
-            return Snapshot(op, true, null, "tasks,resources,logs");
+            return Snapshot(op, null, "tasks,resources,logs");
         }
     }
 
-    private static Operation Snapshot(OpRec op, bool running, DateTimeOffset? logTimestamp, string? expand)
+    /// <summary>
+    /// Does a running operation's work and ends it: Completed, or Failed with the reason, also when
+    /// what it works on went away after it was asked for.
+    /// </summary>
+    private static void Finish(OpRec op)
     {
+        var work = op.Work!;
+        op.Work = null;
+        try
+        {
+            work(op);
+            op.Log($"{op.Display} completed.");
+        }
+        catch (Exception e) when (e is OperationFailedException or Azure.RequestFailedException)
+        {
+            op.Status = OperationStatus.Failed;
+            op.Message = e.Message;
+            op.Log(e.Message);
+        }
+        op.Ended = DateTimeOffset.UtcNow;
+    }
+
+    private static Operation Snapshot(OpRec op, DateTimeOffset? logTimestamp, string? expand)
+    {
+        var running = op.Work is not null;
         var parts = (expand ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
         bool Has(string part) => parts.Contains(part, StringComparer.OrdinalIgnoreCase);
         var status = running ? (op.Hidden ? OperationStatus.Queued : OperationStatus.Running) : op.Status;
@@ -145,20 +160,33 @@ internal sealed partial class ComputeServer
     public Operation GetOperation(string id, DateTimeOffset? logTimestamp, string? expand)
     {
         lock (_lock)
-            return _ops.TryGetValue(id, out var op) && !op.Hidden
-                ? Snapshot(op, false, logTimestamp, expand)
-                : throw ComputeErrors.NotFound($"Operation '{id}' was not found.");
+        {
+            var op = Find(id);
+            // The first read still finds the operation running; the next one ends it.
+            if (op.Work is not null && op.Reads++ > 0)
+                Finish(op);
+            return Snapshot(op, logTimestamp, expand);
+        }
     }
 
     public bool CancelOperation(string id)
     {
         lock (_lock)
         {
-            if (!_ops.TryGetValue(id, out var op) || op.Hidden)
-                throw ComputeErrors.NotFound($"Operation '{id}' was not found.");
-            throw ComputeErrors.BadRequest("operationId", $"The operation has already ended ({op.Status}).");
+            var op = Find(id);
+            if (op.Work is null)
+                throw ComputeErrors.BadRequest("operationId", $"The operation has already ended ({op.Status}).");
+            op.Work = null;
+            op.Status = OperationStatus.Cancelled;
+            op.Message = "The operation was cancelled.";
+            op.Log($"{op.Display} cancelled.");
+            op.Ended = DateTimeOffset.UtcNow;
+            return true;
         }
     }
+
+    private OpRec Find(string id) =>
+        _ops.TryGetValue(id, out var op) && !op.Hidden ? op : throw ComputeErrors.NotFound($"Operation '{id}' was not found.");
 
     // ---- catlets ----
 

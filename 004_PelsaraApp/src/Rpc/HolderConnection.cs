@@ -1,14 +1,16 @@
 using System.IO.Pipes;
 using System.Text.Json;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using StreamJsonRpc;
+using Pelsara.App.Messages;
 using Pelsara.App.Replication;
 using Pelsara.App.Services;
 
 namespace Pelsara.App.Rpc;
 
 /// <summary>The settings/MCU client's connection to the holder: Connecting → (seed) → Connected → survive, reattach.</summary>
-public sealed class HolderConnection : IHolderConnection
+public sealed class HolderConnection : IHolderConnection, IRecipient<InstallationModeMessage>
 {
     // A connection counts as "sustained" once it has lasted this long, which is the signal the holder
     // is usable again; a quick open-then-drop must never count.
@@ -37,7 +39,8 @@ public sealed class HolderConnection : IHolderConnection
 
     public HolderConnection(
         UserInfo userInfo, PackageInfo packageInfo, ReplicatedTopicStore store,
-        IHolderClientCallback callback, IHolderLauncher launcher, ILogger<HolderConnection> logger)
+        IHolderClientCallback callback, IHolderLauncher launcher, ILogger<HolderConnection> logger,
+        IMessenger messenger)
     {
         _userInfo = userInfo;
         _packageInfo = packageInfo;
@@ -45,6 +48,7 @@ public sealed class HolderConnection : IHolderConnection
         _callback = callback;
         _launcher = launcher;
         _logger = logger;
+        messenger.Register(this);
     }
 
     public HolderConnectionState State => _state;
@@ -151,6 +155,21 @@ public sealed class HolderConnection : IHolderConnection
             if (stream != null)
                 await stream.DisposeAsync();
         }
+    }
+
+    /// <summary>
+    /// A window's own installation start or end goes on to the holder, which tells every window and
+    /// re-reads product and module state; messages that came from the holder are not sent back.
+    /// </summary>
+    public async void Receive(InstallationModeMessage message)
+    {
+        if (message.Remote || Proxy is not { } proxy) return;
+        try
+        {
+            await proxy.NotifyInstallStateChangedAsync(message.ActiveInstallation, CancellationToken.None)
+                .ConfigureAwait(false);
+        }
+        catch (Exception ex) { _logger.LogDebug(ex, "Could not tell the holder of the installation state"); }
     }
 
     private void SetState(HolderConnectionState state)

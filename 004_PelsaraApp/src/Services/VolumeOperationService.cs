@@ -36,8 +36,8 @@ public class VolumeOperationService : IVolumeOperationService
     {
         var request = new NewVirtualDiskRequest(Guid.Parse(projectId), name, location, size)
         {
-            Environment = environment,
-            Store = store,
+            Environment = string.IsNullOrWhiteSpace(environment) ? null : environment,
+            Store = string.IsNullOrWhiteSpace(store) ? null : store,
         };
 
         var response = await GetDisksClient().CreateAsync(request);

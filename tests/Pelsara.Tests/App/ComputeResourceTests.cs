@@ -79,11 +79,12 @@ public class ComputeResourceTests
         var disks = new VirtualDiskReaderService(h.Reader, NullLogger.Instance, h.Env, h.Messenger);
         var project = (await new ProjectManagementService(NullLogger.Instance).GetProjects(h.Factory(), Ct)).Single();
 
-        var create = await volumes.CreateVirtualDisk(project.Id, "data", "", 10, "default", "default");
+        // Store and environment left blank: the server's defaults apply.
+        var create = await volumes.CreateVirtualDisk(project.Id, "data", "", 10, "", " ");
         Assert.True((await h.Completed(create.Id)).Success);
         await disks.RefreshVirtualDisks(Ct);
         var disk = Assert.Single(disks.VirtualDisks);
-        Assert.Equal(10L << 30, disk.Value.SizeBytes);
+        Assert.Equal((10L << 30, "default", "default"), (disk.Value.SizeBytes, disk.Value.DataStore, disk.Value.Environment));
 
         Assert.True((await h.Completed((await volumes.DeleteVirtualDisk(disk.Id)).Id)).Success);
         await disks.RefreshVirtualDisks(Ct);

@@ -15,7 +15,7 @@ namespace Pelsara.Tests.AppCore;
 public class OperationTests
 {
     [Fact]
-    public async Task Tracked_operations_go_from_pending_to_completed_are_cleared_and_cancel_reaches_the_server()
+    public async Task Tracked_operations_go_from_pending_to_completed_are_cleared_and_a_running_one_is_cancelled()
     {
         using var h = new AppHarness();
         var key = await h.Connect();
@@ -44,6 +44,13 @@ public class OperationTests
         var refused = await Assert.ThrowsAsync<RequestFailedException>(() => h.Monitor.CancelOperation(polled.Id, key));
         Assert.Contains("already ended", refused.TryGetBadRequestMessage());
         await h.Monitor.CancelOperation(polled.Id, "default;unknown");
+
+        // A still-running operation ends Cancelled.
+        var cancelled = (await genes.CleanupAsync()).Value;
+        await h.Monitor.CancelOperation(cancelled.Id, key);
+        h.Monitor.TrackOperation(cancelled.Id, key);
+        var end = await h.Completed(cancelled.Id);
+        Assert.Equal((false, "Cancelled"), (end.Success, end.Operation.Status));
 
         var before = completedChanges;
         h.Monitor.ClearCompletedOperations(key);
