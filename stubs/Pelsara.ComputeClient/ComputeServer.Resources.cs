@@ -362,6 +362,8 @@ internal sealed partial class ComputeServer
     public Operation CreateSpec(string clientId, NewCatletSpecificationRequest request)
     {
         var config = ParseOrReject(request.Configuration, request.Architectures);
+        // The id is chosen when asked, so the returned operation names the specification from the start.
+        var specId = NewId();
         return Run(clientId, "CreateCatletSpecificationCommand", "Create catlet specification", op =>
         {
             var project = _projects.FirstOrDefault(p => Same(p.Id, request.ProjectId.ToString()))
@@ -369,12 +371,11 @@ internal sealed partial class ComputeServer
             var baseName = string.IsNullOrWhiteSpace(config.Name) ? "catlet" : config.Name;
             var name = baseName;
             for (var i = 2; _specs.Any(s => s.ProjectId == project.Id && Same(s.Name, name)); i++) name = $"{baseName}-{i}";
-            var spec = new SpecRec(name, project.Id);
+            var spec = new SpecRec(specId, name, project.Id);
             spec.Versions.Add(NewVersion(spec.Id, request.Configuration, config, request.Architectures, request.Comment));
             _specs.Add(spec);
-            op.Res(ResourceType.CatletSpecification, spec.Id);
             op.Log($"Catlet specification '{name}' created in project '{project.Name}'.");
-        });
+        }, resource: new(ResourceType.CatletSpecification, specId));
     }
 
     public Operation UpdateSpec(string clientId, string id, UpdateCatletSpecificationRequestBody request)

@@ -60,9 +60,9 @@ internal sealed partial class ComputeServer
         public List<string> Log { get; } = [];
     }
 
-    private sealed class SpecRec(string name, string projectId)
+    private sealed class SpecRec(string id, string name, string projectId)
     {
-        public string Id { get; } = NewId();
+        public string Id { get; } = id;
         public string Name { get; } = name;
         public string ProjectId { get; } = projectId;
         public List<CatletSpecificationVersion> Versions { get; } = [];
@@ -97,11 +97,13 @@ internal sealed partial class ComputeServer
 
     // ---- operations ----
 
-    private Operation Run(string clientId, string task, string display, Action<OpRec> work, bool hidden = false)
+    private Operation Run(string clientId, string task, string display, Action<OpRec> work, bool hidden = false,
+        OperationResource? resource = null)
     {
         lock (_lock)
         {
             var op = new OpRec(clientId, task, display) { Work = work, Hidden = hidden };
+            if (resource is not null) op.Resources.Add(resource);
             op.Log($"{display} started.");
             _ops[op.Id] = op;
             return Snapshot(op, null, "tasks,resources,logs");

@@ -31,6 +31,7 @@ public class SpecificationTests
         var spec = Assert.Single(await reader.ListSpecificationsAsync(Ct));
         Assert.True(reader.SpecsSupported);
         Assert.Equal("api", spec.Name);
+        Assert.Equal(spec.Id, Assert.Single(create.Resources!, r => r.ResourceType == ResourceType.CatletSpecification).ResourceId);
 
         Assert.Equal(OperationStatus.Completed, (await h.Finish((await specs.ValidateAsync(Yaml, "application/yaml", null, Ct))!)).Status);
         var invalid = await h.Finish((await specs.ValidateAsync("name: [api", "application/yaml", null, Ct))!);
