@@ -182,6 +182,7 @@ if ($PSVersionTable.PSVersion.Major -lt 5) {
 
     try {
         $shellApplication = New-Object -ComObject Shell.Application
+        $null = New-Item -Path $InstallPath -ItemType Directory -Force
         $zipPackage = $shellApplication.NameSpace($file)
         $destinationFolder = $shellApplication.NameSpace($InstallPath)
         $destinationFolder.CopyHere($zipPackage.Items(), 0x10)
@@ -206,12 +207,12 @@ Write-Host "pelsara-packer was installed in path $InstallPath"
     /// Verbatim string, so an embedded quote is written as two. DownloadUrl must be a zip that
     /// contains bin\pelsara-zero.exe; it is unpacked to TEMP\pelsara\pelsaraInstall. The installer runs
     /// elevated through runas in a hidden window and writes its progress to TEMP\pelsara\install.log.
-    /// The script polls every 100 ms until that file exists and then tails it. Each log line is
-    /// split at the first ']' so only the text after the prefix is shown. For example, "[info]
-    /// Copying files" becomes "Copying files". After the installer exits, the whole TEMP\pelsara
-    /// folder is removed, including the log. The current session's PATH is reloaded from the
-    /// machine value only when it does not already contain the pelsara bin folder. The process exit
-    /// code decides whether the PATH step runs.
+    /// The script polls every 100 ms until that file exists or the installer has exited, and then
+    /// tails it. Each log line is split at the first ']' so only the text after the prefix is shown.
+    /// For example, "[info] Copying files" becomes "Copying files". After the installer exits, the
+    /// whole TEMP\pelsara folder is removed, including the log. The current session's PATH is
+    /// reloaded from the machine value only when it does not already contain the pelsara bin folder.
+    /// The process exit code decides whether the PATH step runs.
     /// </summary>
     public const string ZeroScript = @"
 <#
@@ -393,15 +394,15 @@ $pelsaraInstallExe = Join-Path $toolsFolder -ChildPath ""pelsara-zero.exe""
 $installLogFile = Join-Path $pelsaraTempDir ""install.log""
 $process = Start-Process $pelsaraInstallExe -ArgumentList @(""install --outFile """"${installLogFile}"""" --deleteOutFile"") -Verb runas -WindowStyle Hidden -PassThru
 
-while(!(Test-Path $installLogFile)){
+while(!(Test-Path $installLogFile) -and !$process.HasExited){
     Start-Sleep -Milliseconds 100
 }
 
 Get-Content $installLogFile -Wait -Tail 1 -ErrorAction SilentlyContinue | % {
-    $parts = $_.ToString().Split(']')
+    $parts = $_.ToString().Split([char[]]']', 2)
 
     if($parts.Length -lt 2){
-        Write-Information $line -InformationAction Continue
+        Write-Information $_ -InformationAction Continue
     } else{
         $line = $parts[1].TrimStart()
         Write-Information $line  -InformationAction Continue
@@ -410,6 +411,7 @@ Get-Content $installLogFile -Wait -Tail 1 -ErrorAction SilentlyContinue | % {
 
 $process.WaitForExit()
 if ($process.ExitCode -ne 0) {
+    Remove-Item $pelsaraTempDir -Recurse -ErrorAction Continue
     Write-Error ""Installation of pelsara-zero failed with exit code $($process.ExitCode).""
 }
 

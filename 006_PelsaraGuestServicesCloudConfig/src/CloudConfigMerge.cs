@@ -334,7 +334,7 @@ public static class CloudConfigMerge
             // === Package management ===
             Apt = MergeAptConfig(left.Apt, right.Apt, options),
             AptPipelining = right.AptPipelining ?? left.AptPipelining,
-            Packages = right.Packages ?? left.Packages,
+            Packages = Concat(left.Packages, right.Packages, options),
             PackageUpdate = right.PackageUpdate ?? left.PackageUpdate,
             PackageUpgrade = right.PackageUpgrade ?? left.PackageUpgrade,
             PackageRebootIfRequired = right.PackageRebootIfRequired ?? left.PackageRebootIfRequired,

@@ -109,7 +109,7 @@ public class InterProcessConnectionPool : IInterProcessConnectionPool, IDisposab
         {
             _logger.LogTrace("Connection {id}: requesting server client", clientPipeName);
             // Send client pipe name to the server (this triggers the server)
-            var sendIdPipe = new NamedPipeClientStream(".", serverPipeName, PipeDirection.Out, PipeOptions.Asynchronous);
+            await using var sendIdPipe = new NamedPipeClientStream(".", serverPipeName, PipeDirection.Out, PipeOptions.Asynchronous);
             // Connecting to the helper's listener waits at most 10 seconds.
             await sendIdPipe.ConnectAsync(10000, cancellationToken);
 
@@ -134,9 +134,9 @@ public class InterProcessConnectionPool : IInterProcessConnectionPool, IDisposab
 
                 var connection = new InterProcessConnection(clientSideServerPipe, _logger, clientPipeName);
 
-                // The handshake result is ignored here; a connection that fails INIT is still
-                // returned.
-                await connection.Init(cancellationToken);
+                // A connection that fails INIT is not returned; the catch below disposes its pipe.
+                if (!await connection.Init(cancellationToken))
+                    throw new InvalidOperationException($"Connection {clientPipeName}: INIT handshake failed");
                 return connection;
             }
             catch (OperationCanceledException)

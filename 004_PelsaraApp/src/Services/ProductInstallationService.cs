@@ -88,7 +88,7 @@ public class ProductInstallationService : IProductInstallationService
     {
         var state = initialState;
 
-        state = await DownloadProduct(productFile, state, reportProgress);
+        state = await DownloadProduct(productFile, state, reportProgress, cancellationToken);
 
         await InstallProduct(installationScript, productFile, state, reportProgress, cancellationToken);
 
@@ -97,7 +97,8 @@ public class ProductInstallationService : IProductInstallationService
     private async Task<InstallationState> DownloadProduct(
         ProductFileInfo productFile,
         InstallationState initialState,
-        Func<InstallationState, InstallationState> reportProgress)
+        Func<InstallationState, InstallationState> reportProgress,
+        CancellationToken cancellationToken)
     {
         // Makes up to 5 attempts. Every exception is caught, shown as the single error message and
         // retried. After the fifth failure an IOException is thrown.
@@ -170,7 +171,7 @@ public class ProductInstallationService : IProductInstallationService
                     throw new Exception("Download URL missing.");
 
                 using var downloadClient = new HttpClient();
-                using var response = await downloadClient.GetAsync(productFile.Url, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await downloadClient.GetAsync(productFile.Url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 response.EnsureSuccessStatusCode();
 
                 // A missing Content-Length gives 0, and then no intermediate progress is reported.
@@ -186,7 +187,7 @@ public class ProductInstallationService : IProductInstallationService
 
                 do
                 {
-                    var read = await contentStream.ReadAsync(buffer, 0, buffer.Length);
+                    var read = await contentStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
                     if (read == 0)
                         isMoreToRead = false;
                     else
@@ -235,6 +236,8 @@ public class ProductInstallationService : IProductInstallationService
                 state = state with { Progress = 1d };
                 state = reportProgress(state);
 
+                // A hash mismatch above removed the entry; the install step reads the path from it.
+                _tempPaths[appName] = downloadPath;
                 _logger.LogInformation("Downloaded {AppName} to {DownloadPath}", appName, downloadPath);
 
                 return state;

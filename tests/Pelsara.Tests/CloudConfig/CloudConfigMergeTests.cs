@@ -43,11 +43,12 @@ public class CloudConfigMergeTests
     public void Lists_follow_the_list_action(ListMergeAction action, string expected)
     {
         var merged = CloudConfigMerge.Merge(
-            new CloudConfig { Runcmd = [Cmd("a"), Cmd("b")] },
-            new CloudConfig { Runcmd = [Cmd("c")] },
+            new CloudConfig { Runcmd = [Cmd("a"), Cmd("b")], Packages = ["a", "b"] },
+            new CloudConfig { Runcmd = [Cmd("c")], Packages = ["c"] },
             Opts(action));
 
         Assert.Equal(expected, string.Join(",", merged.Runcmd!.Select(r => r.Command)));
+        Assert.Equal(expected, string.Join(",", merged.Packages!));
     }
 
     [Theory]

@@ -26,7 +26,7 @@ public static class DependencyInstaller
 
         // The file is closed by now. This returns once the installer starts, without waiting, and
         // leaves the file behind.
-        var process = new Process
+        using var process = new Process
         {
             StartInfo = new ProcessStartInfo
             {
@@ -57,7 +57,7 @@ public static class DependencyInstaller
             await resource.CopyToAsync(fileStream);
         }
 
-        var process = new Process
+        using var process = new Process
         {
             StartInfo = new ProcessStartInfo
             {
