@@ -70,7 +70,7 @@ namespace Pelsara.App
                     {
                         case ApplicationMessageType.Exit:
                         case ApplicationMessageType.AppShutDown:
-                        // The WebView2 installer was only started: close, so the next start finds the runtime.
+                        // The WebView2 installer has finished: close, so the next start finds the runtime.
                         case ApplicationMessageType.WebView2Installed:
                             // shutdown the application, if there is a request
                             dispatcher.BeginInvoke(new Action(() =>
@@ -84,12 +84,13 @@ namespace Pelsara.App
                             {
                                 // MainWindow and its dependencies resolve inside a thread scope;
                                 // the window is created once and reused on later show requests.
+                                // The background instance's BackgroundWindow is never shown.
                                 using (ThreadScopedLifestyle.BeginScope(container))
                                 {
                                     if (MainWindow == null)
                                         MainWindow = Services.GetRequiredService<MainWindow>();
 
-                                    var mainWindow = (MainWindow)MainWindow;
+                                    var mainWindow = MainWindow as MainWindow;
                                     mainWindow?.Show();
                                 }
                             }));
@@ -112,11 +113,11 @@ namespace Pelsara.App
                             settings.Save();
 
                             // all arguments should stay the same
-                            var arguments = Environment.CommandLine;
+                            var arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => $"\"{a}\""));
 
                             try
                             {
-                                var process = Process.Start(new ProcessStartInfo
+                                using var process = Process.Start(new ProcessStartInfo
                                 {
                                     FileName = exe,
                                     Arguments = arguments,

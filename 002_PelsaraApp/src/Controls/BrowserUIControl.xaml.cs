@@ -194,9 +194,10 @@ public partial class BrowserUIControl : IRecipient<PageStateChanged>, IBridgeOwn
         {
             using var contentStream = componentResource.Open();
             // The preallocated buffer is sized from the entry's uncompressed length. CopyTo writes
-            // over it and leaves the position at the end.
+            // over it and leaves the position at the end, so it is rewound for the response.
             var resourceStream = new MemoryStream(new byte[componentResource.Length]);
             contentStream.CopyTo(resourceStream);
+            resourceStream.Position = 0;
 
             var response = WebViewEnvironment?.CreateWebResourceResponse(
                 resourceStream,

@@ -252,7 +252,7 @@ public class Bootstrapper : IBootstrapper
             // UI services are registered only for the foreground instance. The background instance
             // has no window.
             container.Register<INavigationViewPageProvider, NavigationViewPageProvider>();
-            container.Register<ISnackbarService, Wpf.Ui.SnackbarService>();
+            container.RegisterSingleton<ISnackbarService, Wpf.Ui.SnackbarService>();
             container.RegisterSingleton<IContentDialogService, ContentDialogService>();
             container.RegisterSingleton<TitleBarNotificationService>();
             container.RegisterSingleton(() => new DialogService(

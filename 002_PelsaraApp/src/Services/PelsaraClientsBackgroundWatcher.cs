@@ -58,9 +58,16 @@ public class PelsaraClientsBackgroundWatcher : BackgroundService, IRecipient<Ins
             return;
         }
 
-        // Unlike the catlet watcher, refresh errors are not caught here; during the timer loop
-        // they end ExecuteAsync.
-        await _configurationReaderService.RefreshClients(cancellationToken);
+        // Like the catlet watcher, refresh errors are only logged, so a transient error never
+        // stops the timer loop.
+        try
+        {
+            await _configurationReaderService.RefreshClients(cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Error in clients background update");
+        }
     }
 
     public async void Receive(InstallationModeMessage message)

@@ -38,9 +38,6 @@ internal class PowershellScriptHost : IPowershellScriptHost
             powershell.AddParameter(parameter.Key, parameter.Value);
         }
 
-        var lastProgressKey = "";
-        var lastProgressMessage = "";
-
         powershell.Streams.Information.DataAdded += (_, args) =>
         {
             var info = powershell.Streams.Information[args.Index];
@@ -83,11 +80,6 @@ internal class PowershellScriptHost : IPowershellScriptHost
                 Message = message,
                 Type = InstallationMessageType.Error
             });
-
-            // Progress records carry no text of their own, so they reuse the last error's key and
-            // message; before any error both are empty.
-            lastProgressKey = key;
-            lastProgressMessage = message;
         };
 
         powershell.Streams.Progress.DataAdded += (_, args) =>
@@ -95,11 +87,13 @@ internal class PowershellScriptHost : IPowershellScriptHost
             var progress = powershell.Streams.Progress[args.Index];
             // PercentComplete is 0..100, scaled here to 0..1; for example 45 becomes 0.45.
             var percentage = progress.PercentComplete * 1.0 / 100;
+            // Each activity keeps one entry that its later records update.
+            var key = (progress.ActivityId + progress.Activity).GetHashCode().ToString();
 
             reportProgress(new InstallationMessage
             {
-                Key = lastProgressKey,
-                Message = lastProgressMessage,
+                Key = key,
+                Message = progress.Activity,
                 Type = InstallationMessageType.Progress,
                 Progress = percentage
             });
@@ -107,14 +101,12 @@ internal class PowershellScriptHost : IPowershellScriptHost
 
 
         var taskResult = powershell.InvokeAsync();
-        // Stop is only attempted while the pipeline has no errors; after an error, cancellation
-        // leaves the script running until it ends.
+        // Stop is attempted on cancellation even after the script has written errors.
         var registration = cancellationToken.Register(() =>
         {
             try
             {
-                if (powershell is { HadErrors: false })
-                    powershell.Stop();
+                powershell.Stop();
             }
             catch (Exception exception)
             {

@@ -535,7 +535,8 @@ public partial class ShellView :
     }
 
     /// <summary>
-    /// Registers for messages only while loaded, then shows the view model's current path.
+    /// Registers for messages and view model changes only while loaded, then shows the view
+    /// model's current path.
     /// </summary>
     private void ShellView_OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -544,6 +545,11 @@ public partial class ShellView :
         WeakReferenceMessenger.Default.Register<NavigateBackMessage>(this);
 
         if (DataContext is ShellViewModel vm)
+        {
+            // Removed first, since OnDataContextChanged may already have attached it.
+            vm.PropertyChanged -= ViewModelOnPropertyChanged;
+            vm.PropertyChanged += ViewModelOnPropertyChanged;
             NavigateToPath(vm, vm.CurrentPath, vm.PathState);
+        }
     }
 }

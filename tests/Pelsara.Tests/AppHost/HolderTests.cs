@@ -10,6 +10,8 @@ using Pelsara.App.Rpc;
 using Pelsara.App.Services;
 using Pelsara.App.Services.BackgroundSync;
 using Pelsara.App.ViewModels.ViewData.Installations;
+using Pelsara.App.ViewModels.ViewData.PelsaraData;
+using Pelsara.IdentityModel.Clients;
 using Pelsara.Tests.AppCore;
 using Windows.ApplicationModel.Activation;
 
@@ -87,6 +89,26 @@ sealed class Holder : IDisposable
     }
 }
 
+/// <summary>A configuration reader whose first client refresh fails, as a locked file would make it.</summary>
+sealed class FlakyReader : IPelsaraConfigurationReaderService
+{
+    public int Refreshes;
+    public readonly TaskCompletionSource Failed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public ValueTask RefreshClients(CancellationToken cancellationToken)
+    {
+        if (Interlocked.Increment(ref Refreshes) > 1) return ValueTask.CompletedTask;
+        Failed.TrySetResult();
+        return ValueTask.FromException(new IOException("The configuration file is in use."));
+    }
+
+    public ClientWithConfiguration? CurrentClient => null;
+    public IEnumerable<ClientWithConfiguration> Clients => [];
+    public void SetCurrentClient(ClientWithConfiguration? client) { }
+    public ClientCredentials? GetCurrentCredentials() => null;
+    public ClientCredentials? GetCredentialsByConnectionKey(string connectionKey) => null;
+}
+
 public class HolderTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
@@ -155,5 +177,25 @@ public class HolderTests
         await watcher.StopAsync(None);
 
         Assert.Equal(["system-info:Local", "product-state:Local", "module-state:Local"], holder.Refreshes);
+    }
+
+    [Fact]
+    public async Task A_failed_client_refresh_leaves_the_foreground_clients_watcher_running()
+    {
+        var reader = new FlakyReader();
+        var messenger = new WeakReferenceMessenger();
+        using var watcher = new PelsaraClientsBackgroundWatcher(reader,
+            NullLogger<PelsaraClientsBackgroundWatcher>.Instance, messenger);
+
+        await watcher.StartAsync(None);
+        await reader.Failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.WhenAny(watcher.ExecuteTask!, Task.Delay(500));
+        Assert.False(watcher.ExecuteTask!.IsCompleted);
+
+        // An installation that ends rescans the clients.
+        messenger.Send(new InstallationModeMessage(true));
+        messenger.Send(new InstallationModeMessage(false));
+        Assert.Equal(2, reader.Refreshes);
+        await watcher.StopAsync(None);
     }
 }

@@ -81,14 +81,13 @@ public sealed class HolderRpcServer(
             NamedPipeServerStream? stream = null;
             try
             {
-                // FirstPipeInstance is requested only on the first creation, so creation fails if
+                // FirstPipeInstance is requested until a creation succeeds, so creation fails if
                 // another process already owns this pipe name; later instances must not set it
                 // because this server owns earlier ones.
                 var pipeOptions = PipeOptions.Asynchronous;
                 if (first)
                 {
                     pipeOptions |= PipeOptions.FirstPipeInstance;
-                    first = false;
                 }
 
                 stream = NamedPipeServerStreamAcl.Create(
@@ -100,6 +99,7 @@ public sealed class HolderRpcServer(
                     0,
                     0,
                     security);
+                first = false;
 
                 // A fresh server instance is created per connection, so several foreground clients
                 // can be connected at once.

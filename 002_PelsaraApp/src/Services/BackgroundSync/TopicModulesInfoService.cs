@@ -49,8 +49,8 @@ public sealed class TopicModulesInfoService : IModulesInfoService
 
     public ValueTask<ProductState[]> GetCachedModulesState(CancellationToken cancellationToken)
     {
-        // A pending replica is treated as not yet arrived, and the local cache is used instead.
-        if (_topic is { Current: { } cached } topic && topic.Freshness != TopicFreshness.Pending)
+        // An offline replica, or one that has not arrived yet, leaves the read to the local cache.
+        if (_topic is { Current: { } cached } topic && topic.Freshness != TopicFreshness.Offline)
             return new ValueTask<ProductState[]>(cached);
 
         return _decorated.GetCachedModulesState(cancellationToken);

@@ -24,8 +24,8 @@ public static class DependencyInstaller
             await resource.CopyToAsync(fileStream);
         }
 
-        // The file is closed by now. This returns once the installer starts, without waiting, and
-        // leaves the file behind.
+        // The file is closed by now. This returns once the installer has ended, throws when it
+        // failed, and leaves the file behind.
         using var process = new Process
         {
             StartInfo = new ProcessStartInfo
@@ -37,6 +37,9 @@ public static class DependencyInstaller
             }
         };
         process.Start();
+        await process.WaitForExitAsync();
+        if (process.ExitCode != 0)
+            throw new InvalidOperationException($"WebView2 setup failed with exit code {process.ExitCode}");
     }
 
     public static async Task<int> InstallVcRuntime()
