@@ -190,6 +190,7 @@ public partial class ShellViewModel : ViewModelBase, ITransitioningView, IRecipi
     private object? _pathState;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanElevateForSystemClient))]
     private bool _pelsaraZeroInstalled;
 
     [ObservableProperty]

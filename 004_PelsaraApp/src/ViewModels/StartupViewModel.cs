@@ -92,6 +92,11 @@ public partial class StartupViewModel: ViewModelBase,IContentView,IRecipient<Web
             Messenger.Send(new ApplicationError(ex));
 
         }
+        finally
+        {
+            // Every exit stops the timer, not only the success path above.
+            _startupCheckTimer?.Dispose();
+        }
 
     }
 

@@ -1,10 +1,14 @@
+using System.Collections.Concurrent;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Pelsara.App.Messages;
 using Pelsara.App.Services;
 using Pelsara.App.ViewModels.Pages;
+using Pelsara.App.ViewModels.Pages.Catlets;
 using Pelsara.App.ViewModels.Pages.Genes;
 using Pelsara.App.ViewModels.Pages.Identities;
 using Pelsara.App.ViewModels.Pages.Projects;
+using Pelsara.ComputeClient.Models;
 using Pelsara.ConfigModel.Catlets;
 
 namespace Pelsara.Tests.ViewModels;
@@ -147,5 +151,82 @@ public class PageCommandTests
         Assert.Empty(p.OfType<NavigateBackMessage>());
         p.Answer(confirm: true);
         Assert.Single(p.OfType<NavigateBackMessage>());
+    }
+
+    [Fact]
+    public async Task A_rotated_key_is_shown_even_when_the_page_is_left_as_the_list_reloads()
+    {
+        using var p = new PageHarness();
+        await p.H.Connect();
+        var created = await p.Get<IIdentityClientOperationService>().CreateClient("ci", ["compute:read"], false, default);
+        await p.Get<IIdentityClientReaderService>().RefreshClients(default);
+        var page = p.Page<PelsaraClientDetailViewModel>();
+        var user = new object(); // leaves the page as the list starts to reload
+        p.H.Messenger.Register<object, IdentityClientsChanged>(user, (_, m) => { if (m.Loading) page.Dispose(); });
+
+        page.HandleCommand("rotate_key", created.Id);
+        p.Answer(confirm: true);
+        await PageHarness.Until(() => p.Dialogs.Count == 2);
+        var secret = Assert.IsType<ShowClientSecretContent>(p.Dialogs.Last().Content);
+        Assert.Equal((created.Id, false), (secret.ClientId, secret.IsCreated));
+        Assert.NotEqual(created.Key, secret.Key);
+        GC.KeepAlive(user);
+    }
+
+    [Fact]
+    public async Task A_connection_change_lists_only_the_operations_the_page_started()
+    {
+        using var p = new PageHarness();
+        var key = await p.H.Connect();
+        var genes = p.Page<GenesViewModel>();
+        var elsewhere = (await p.H.Factory().CreateGenesClient().CleanupAsync()).Value; // not from this page
+        var listed = new ConcurrentQueue<int>();
+        var watcher = new object();
+        p.H.Messenger.Register<object, PendingOperationsChanged>(watcher, (_, m) =>
+        {
+            if (p.H.Monitor.GetPendingOperations(m.ClientId).Count == 0) return;
+            genes.Receive(new CurrentPelsaraClientChanged(null!, p.H.Reader.CurrentClient!));
+            listed.Enqueue(genes.PendingOperations.Count);
+        });
+
+        p.H.Monitor.TrackOperation(elsewhere.Id, key);
+        p.H.Monitor.RefreshOperation(elsewhere.Id, key);
+        await p.H.Completed(elsewhere.Id);
+        Assert.NotEmpty(listed);
+        Assert.All(listed, count => Assert.Equal(0, count));
+        GC.KeepAlive(watcher);
+    }
+
+    [Fact]
+    public async Task A_source_whose_breeding_fails_shows_the_authored_config_not_an_earlier_result()
+    {
+        using var p = new PageHarness();
+        await p.H.Connect();
+        var page = p.CreateViewModel<NewCatletViewModel>();
+        page.HandleCommand("get_projects", null);
+        await PageHarness.Until(() => page.AvailableProjects is { Count: > 0 });
+        page.HandleCommand("update_catlet", "name: web\nparent: acme/ubuntu/1.0\n");
+        await PageHarness.Until(() => page.Config?.Cpu != null); // bred with the resolved parent
+
+        // Same parent and project: the cached parent is bred again and fails on the repeated variable.
+        page.HandleCommand("update_catlet", "name: web\nparent: acme/ubuntu/1.0\nvariables:\n- name: a\n- name: a\n");
+        await PageHarness.Until(() => page.Config?.Variables?.Length == 2);
+        Assert.Null(page.Config!.Cpu);
+    }
+
+    [Theory]
+    [InlineData(false, "try again later")] // no connection: the configuration cannot be fetched
+    [InlineData(true, "")]                 // the catlet is gone from the connection
+    public async Task An_edit_page_that_cannot_fetch_the_catlet_config_reports_it_on_open_and_on_update(bool connected, string error)
+    {
+        using var p = new PageHarness();
+        if (connected) await p.H.Connect();
+        var page = p.CreateViewModel<EditCatletViewModel>();
+        page.Catlet = new Catlet { Id = "gone", Name = "web" };
+        await PageHarness.Until(() => p.OfType<ApplicationError>().Any());
+        page.HandleCommand("update_catlet", null);
+        await PageHarness.Until(() => p.OfType<ApplicationError>().Count() == 2);
+        Assert.All(p.OfType<ApplicationError>(), e => Assert.Contains(error, e.Exception.Message));
+        Assert.Empty(p.OfType<GotoPathMessage>());
     }
 }

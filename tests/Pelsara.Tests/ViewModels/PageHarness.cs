@@ -32,6 +32,7 @@ sealed class PageHarness : IViewModelFactory, IDisposable
     {
         H = new AppHarness();
         ILogger log = NullLogger.Instance;
+        var versions = new ComputeApiVersionService(H.Reader, NullLogger<ComputeApiVersionService>.Instance, H.Env, H.Messenger);
         _services =
         [
             H.Messenger, H.Env, H.Reader, H.Monitor, H.Settings, H.Connections, H.SystemInfo, Startup,
@@ -45,6 +46,12 @@ sealed class PageHarness : IViewModelFactory, IDisposable
             new ProductInfoService(H.SystemInfo, log),
             new ModulesInfoService(null!, log),          // PowerShell host: never reached here
             new ProductInstallationService(null!, log),
+            new IdentityClientReaderService(H.Reader, log, H.Env, H.Messenger),
+            new CatletDeploymentService(H.Reader, H.Monitor, NullLogger<CatletDeploymentService>.Instance, H.Env),
+            new SpecificationNavigationState(),
+            versions, new ConfigOptionsService(versions, NullLogger<ConfigOptionsService>.Instance),
+            new CatletSpecificationReaderService(H.Reader, versions, NullLogger<CatletSpecificationReaderService>.Instance, H.Env),
+            new CatletSpecificationOperationService(H.Reader, H.Monitor, NullLogger<CatletSpecificationOperationService>.Instance, H.Env),
         ];
         H.Messenger.Register<PageHarness, ShowConfirmationDialogMessage>(this, (r, m) => r.Dialogs.Enqueue(m));
         H.Messenger.Register<PageHarness, GotoPathMessage>(this, (r, m) => r.Sent.Enqueue(m));

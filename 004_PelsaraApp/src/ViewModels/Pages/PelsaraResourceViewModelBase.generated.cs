@@ -205,7 +205,7 @@ public abstract partial class PelsaraResourceViewModelBase<TObservableResource> 
             // Pending operations are keyed by the connection scope of the current credentials;
             // with no credentials or no client the list is emptied.
             PendingOperations = credentials is not null 
-                ? CurrentClient is not null ? OperationMonitorService.GetPendingOperations(ConnectionScope.Key(credentials)) : []
+                ? CurrentClient is not null ? FilterPendingOperations(OperationMonitorService.GetPendingOperations(ConnectionScope.Key(credentials)).ToArray()) : []
                 : [];
         }
 

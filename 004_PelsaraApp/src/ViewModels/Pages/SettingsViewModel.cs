@@ -167,8 +167,15 @@ public class SettingsViewModel(
 
     private async Task RefreshAsync()
     {
-        await configurationReader.RefreshClients(CancellationToken);
-        Messenger.Send(new PageStateChanged());
+        try
+        {
+            await configurationReader.RefreshClients(CancellationToken);
+            Messenger.Send(new PageStateChanged());
+        }
+        catch (Exception ex)
+        {
+            OnError(ex);
+        }
     }
 
     private async Task SetDefaultAsync(string? data)

@@ -237,6 +237,8 @@ return $needsRestart", new Dictionary<string, object>(), false);
                 // reported during the run is not duplicated by the exception that followed it.
                 if (InstallationState?.HasError != true)
                 {
+                    // A failure before any state was created still gets one to show the error in.
+                    InstallationState ??= new InstallationState(InstallationStep.None, [], 0.0);
                     InstallationState = InstallationState?.AddMessage(ex.Message,
                         InstallationMessageType.Error);
                     InstallationState = InstallationState?.SetStep(InstallationStep.None);

@@ -136,11 +136,12 @@ public partial class InstallPowershellViewModel : InstallationViewModel
                                                       }
                                                   }
 
-                                                  return $true
+                                                  return $false
                                                   """;
 
                     // The script enables the gallery, then installs missing modules or updates
-                    // present ones; a failed update continues rather than stopping the script.
+                    // present ones; a failed update continues rather than stopping the script. It
+                    // returns false: module installs need no restart of the computer.
                     await RunInstallationScript(scriptCreateVm, new Dictionary<string, object>(), true);
 
                     // On error the step falls back to None instead of staying at Install, so the

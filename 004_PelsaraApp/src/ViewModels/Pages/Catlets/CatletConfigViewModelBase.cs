@@ -85,9 +85,11 @@ public abstract partial class CatletConfigViewModelBase(
             return null;
 
 
-        _cancelResolve = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken);
+        // Kept locally as well, so the finally block disposes this call's source even after a newer
+        // call has replaced the field.
+        var cancelResolve = _cancelResolve = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken);
 
-        var localToken = _cancelResolve.Token;
+        var localToken = cancelResolve.Token;
         // Acquired before any state is touched; the finally block always releases it, including on
         // the early return when no clients factory exists.
         await _resolveLock.WaitAsync(localToken);
@@ -130,8 +132,8 @@ public abstract partial class CatletConfigViewModelBase(
                         new PopulateCatletConfigVariablesRequest(serializedConfig)
                         {
                             CorrelationId = Guid.NewGuid()
-                        }, CancellationToken))
-                    .WaitForCompletionAsync<CatletConfigOperationResult>(opClient, CancellationToken, eop =>
+                        }, localToken))
+                    .WaitForCompletionAsync<CatletConfigOperationResult>(opClient, localToken, eop =>
                         { ParentResolveError = eop.StatusMessage; });
 
 
@@ -175,7 +177,7 @@ public abstract partial class CatletConfigViewModelBase(
         }
         finally
         {
-            _cancelResolve?.Dispose();
+            cancelResolve.Dispose();
             ResolvingParent = false;
             _resolveLock.Release();
         }

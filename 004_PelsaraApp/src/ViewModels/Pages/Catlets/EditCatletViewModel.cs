@@ -267,9 +267,13 @@ public partial class EditCatletViewModel : CatletConfigViewModelBase
         }
         catch (Exception e)
         {
-            // Failures are only logged here, so a load or parse error never reaches OnError from
-            // this path. UpdateCatlet then stops on a null Config or InitialConfig.
-            Logger.LogDebug(e, "Failed to resolve parent");
+            // A failure while the current configuration is loaded, such as the retry message
+            // above, is reported; after that, a parse error of the editor text is only logged and
+            // UpdateCatlet reports it when it parses the text again.
+            if (_loadingInitialConfig)
+                OnError(e);
+            else
+                Logger.LogDebug(e, "Failed to resolve parent");
         }
         finally
         {

@@ -1145,11 +1145,12 @@ public partial class NewCatletViewModel : CatletConfigViewModelBase,
 
             // Reuses the cached parent only when both the parent reference and the project it was
             // resolved in are unchanged. A different project can yield a different parent, so a
-            // project change always forces a fresh resolve.
+            // project change always forces a fresh resolve. If breeding fails, the authored config
+            // is shown unbred, as after a fresh resolve.
             if (authored.Parent == LastParent && LastResolveProject == resolveProject && ParentConfig is not null)
             {
                 CatletBreeding.Breed(ParentConfig, authored)
-                    .IfRight(config => Config = config);
+                    .Match(config => Config = config, _ => Config = authored);
                 _initialResolvingParent = false;
                 await ResolveDeployVariables(authored);
                 return;

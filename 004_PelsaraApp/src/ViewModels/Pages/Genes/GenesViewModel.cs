@@ -243,6 +243,7 @@ public class GenesViewModel : PelsaraResourceViewModelBase<ObservableGene>,
             Logger.LogInformation("Gene cleanup operation started: {OperationId}", operation.Id);
             // "ALL" marks a job that affects every unused gene instead of a single gene id.
             _startedOperations[operation.Id] = "ALL";
+            Messenger.Send(new PageStateChanged());
         }
         catch (Exception e)
         {
@@ -291,8 +292,8 @@ public class GenesViewModel : PelsaraResourceViewModelBase<ObservableGene>,
     {
         if (!message.Confirmed) return;
         // Not awaited: the job runs in the background and its errors go to OnError. The message
-        // sent next makes the view refresh before the operation id is recorded. For a cleanup that
-        // is the only notification, so the queued entry shows up on a later update.
+        // sent next makes the view refresh at once; CleanupUnusedGenes sends its own state-change
+        // message once the operation id has been recorded.
         CleanupUnusedGenes();
         Messenger.Send(new PageStateChanged());
     }

@@ -200,11 +200,9 @@ public class PelsaraClientDetailViewModel : PelsaraDrillDetailViewModelBase,
             // Endpoints are read here so the secret dialog can show them alongside the new key.
             var endpoints = _identityClientOperationService.GetCurrentEndpoints();
 
-            // The list is refreshed before the secret dialog opens; the key appears only in this
-            // dialog and is not kept on the view model.
-            await _identityClientReaderService.RefreshClients(CancellationToken);
-            this.Messenger.Send(new PageStateChanged());
-
+            // The secret dialog opens before the list is refreshed, so a failed or cancelled refresh
+            // cannot lose the new key; the key appears only in this dialog and is not kept on the
+            // view model.
             this.ShowConfirmationDialog(
                 "New key generated",
                 new ShowClientSecretContent
@@ -217,8 +215,11 @@ public class PelsaraClientDetailViewModel : PelsaraDrillDetailViewModelBase,
                     IsCreated = false
                 },
                 new ClientSecretDialogClosed(),
-                "", "Done",
+                "Done", "",
                 contentTemplateKey: "ShowClientSecretTemplate");
+
+            await _identityClientReaderService.RefreshClients(CancellationToken);
+            this.Messenger.Send(new PageStateChanged());
         }
         catch (System.Exception e)
         {

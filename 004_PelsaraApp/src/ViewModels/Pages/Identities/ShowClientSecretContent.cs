@@ -58,6 +58,11 @@ public partial class ShowClientSecretContent : ObservableObject
             if (dialog.ShowDialog() == true)
                 File.WriteAllText(dialog.FileName, Key);
         }
-        catch { /* dialog/file errors are non-fatal here */ }
+        catch (System.Exception ex)
+        {
+            // The key is shown only once, so a failed save is reported rather than passing for a
+            // saved key.
+            MessageBox.Show(ex.Message, "Save private key", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }

@@ -290,10 +290,10 @@ public class ProjectsViewModel : PelsaraResourceViewModelBase<ObservableProject>
                 }
 
                 var operation = await _projectManagementService.DeleteProject(factory, projectId, CancellationToken);
-                TrackOperation(operation);
-                // Registered after the server returns the operation ID. A completion message that
-                // arrives before this line finds no entry and is not recorded as failed.
+                // Registered before the operation is tracked, so a completion message that arrives
+                // at once still finds its entry.
                 _startedOperations[operation.Id] = projectId;
+                TrackOperation(operation);
             }
             catch (Exception e)
             {
