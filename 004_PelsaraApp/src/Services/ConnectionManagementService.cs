@@ -219,7 +219,7 @@ public class ConnectionManagementService : IConnectionManagementService
             ?? throw new InvalidOperationException("Could not find the pelsara-zero identity endpoint.");
         var options = new PelsaraIdentityClientOptions(credentials)
         {
-            Diagnostics = { IsDistributedTracingEnabled = true, IsLoggingEnabled = true, IsLoggingContentEnabled = true }
+            Diagnostics = { IsDistributedTracingEnabled = true, IsLoggingEnabled = true, IsLoggingContentEnabled = false }
         };
         options.Diagnostics.LoggedHeaderNames.Add("api-supported-versions");
         var factory = new IdentityClientsFactory(options, identityEndpoint);

@@ -47,11 +47,11 @@ public class IdentityClientOperationService : IIdentityClientOperationService
                                    "Could not find the identity endpoint for the current connection.");
 
         var options = new PelsaraIdentityClientOptions(credentials);
-        // Content logging is on, so request and response bodies, including any returned client
-        // secret, reach the Azure.Core diagnostics output.
+        // Content logging is off, so request and response bodies, including any returned client
+        // secret, stay out of the Azure.Core diagnostics output.
         options.Diagnostics.IsDistributedTracingEnabled = true;
         options.Diagnostics.IsLoggingEnabled = true;
-        options.Diagnostics.IsLoggingContentEnabled = true;
+        options.Diagnostics.IsLoggingContentEnabled = false;
         // Response headers are redacted by default in Azure.Core logging; adding this name lets
         // the service's supported API versions show up in the logs.
         options.Diagnostics.LoggedHeaderNames.Add("api-supported-versions");
