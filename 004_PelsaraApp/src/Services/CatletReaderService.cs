@@ -40,6 +40,7 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
     /// </summary>
     private readonly LanguageExt.AtomSeq<ObservableCatlet> _catlets = LanguageExt.Prelude.AtomSeq<ObservableCatlet>();
     private ClientWithConfiguration? _usedClient;
+    private bool _refreshRequested;
 
     public CatletReaderService(IPelsaraConfigurationReaderService configurationReaderService,
         ISystemInfoService systemInfoService,
@@ -86,10 +87,12 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
             return newCatlets;
 
         // If any pending operation has no CatletId (e.g. CreateCatlet / ImportCatlet),
-        // we can't filter specific catlets — just preserve old visible catlets to avoid a gap.
+        // we can't filter specific catlets — just preserve old visible catlets, less those with
+        // pending operations, to avoid a gap.
         if (catletOps.Where(op => string.IsNullOrEmpty(op.CatletId)).Any() && !oldCatlets.IsEmpty)
         {
             var oldIds = oldCatlets.Select(c => c.Id).ToHashSet();
+            oldIds.ExceptWith(catletOps.Select(op => op.CatletId ?? ""));
             return newCatlets.Filter(c => oldIds.Contains(c.Id));
         }
 
@@ -107,23 +110,26 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
         // Set before waiting on the lock so the UI shows loading immediately, even while another
         // refresh holds the lock.
         LoadingCatlets = true;
+        _refreshRequested = true;
         _messenger.Send(new CatletsChanged(true));
 
         await _loadCatletsLock.WaitAsync(cancellationToken);
         ClientWithConfiguration? currentClient = null;
         try
         {
-            // A refresh queued behind another finds the flag cleared by the earlier finally block
-            // and returns without loading again, so a burst of requests collapses into one reload.
-            if (!LoadingCatlets)
+            // A refresh queued behind another returns when a refresh that started after its request
+            // has loaded already, so a burst of requests collapses into one reload.
+            if (!_refreshRequested)
             {
                 return;
             }
+            _refreshRequested = false;
 
             currentClient = _configurationReaderService.CurrentClient;
 
             if (currentClient == null)
             {
+                _usedClient = null;
                 ClearCatlets();
                 return;
             }

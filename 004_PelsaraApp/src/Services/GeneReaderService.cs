@@ -37,6 +37,7 @@ public class GeneReaderService : IGeneReaderService, IHasInitialize,
     /// </summary>
     private readonly AtomSeq<ObservableGene> _localGenes = AtomSeq<ObservableGene>();
     private ClientWithConfiguration? _usedClient;
+    private bool _refreshRequested;
 
     public GeneReaderService(
         IPelsaraConfigurationReaderService configurationReaderService,
@@ -90,20 +91,23 @@ public class GeneReaderService : IGeneReaderService, IHasInitialize,
         // Set and announced before waiting for the lock, so loading shows even while another
         // refresh holds it.
         LoadingGenes = true;
+        _refreshRequested = true;
         _messenger.Send(new GenesChanged(true));
 
         await _loadGenesLock.WaitAsync(cancellationToken);
         ClientWithConfiguration? currentClient = null;
         try
         {
-            // A refresh queued behind a running one finds LoadingGenes cleared by that one's
-            // finally block and returns without loading again.
-            if (!LoadingGenes)
+            // A refresh queued behind a running one returns when a refresh that started after its
+            // request has loaded already.
+            if (!_refreshRequested)
                 return;
+            _refreshRequested = false;
 
             currentClient = _configurationReaderService.CurrentClient;
             if (currentClient is null)
             {
+                _usedClient = null;
                 ClearGenes();
                 return;
             }

@@ -60,6 +60,7 @@ public class IdentityClientReaderService : IIdentityClientReaderService, IHasIni
     /// </summary>
     private readonly AtomSeq<ObservableIdentityClient> _clients = Prelude.AtomSeq<ObservableIdentityClient>();
     private ClientWithConfiguration? _usedClient;
+    private bool _refreshRequested;
 
     /// <summary>
     /// Returns null instead of throwing when there are no credentials or no identity endpoint; the
@@ -91,20 +92,23 @@ public class IdentityClientReaderService : IIdentityClientReaderService, IHasIni
         // Set before waiting on the lock so the UI shows loading while an earlier refresh still
         // holds it.
         LoadingClients = true;
+        _refreshRequested = true;
         _messenger.Send(new IdentityClientsChanged(true));
 
         await _loadLock.WaitAsync(cancellationToken);
         ClientWithConfiguration? currentClient = null;
         try
         {
-            // A refresh that was queued behind another finds the flag cleared by that refresh's
-            // finally block and returns without a second load.
-            if(!LoadingClients)
+            // A refresh that was queued behind another returns without a second load when a
+            // refresh that started after its request has loaded already.
+            if(!_refreshRequested)
                 return;
+            _refreshRequested = false;
 
             currentClient = _configurationReaderService.CurrentClient;
             if (currentClient is null)
             {
+                _usedClient = null;
                 ClearClients();
                 return;
             }

@@ -17,6 +17,7 @@ public class ModulesInfoService(IPowershellScriptHost powershellScriptHost, ILog
 
     private readonly SemaphoreSlim _updateModulesLock = new(1);
     private bool _updatingModules;
+    private bool _updateRequested;
 
 
     public async ValueTask<ProductState> GetModuleInfo(bool remoteUpdate, string moduleName, CancellationToken cancellationToken = default)
@@ -83,13 +84,15 @@ public class ModulesInfoService(IPowershellScriptHost powershellScriptHost, ILog
         // Set before waiting on the lock so concurrent readers and SetStates see a refresh as
         // pending straight away.
         _updatingModules = true;
+        _updateRequested = true;
         await _updateModulesLock.WaitAsync(cancellationToken);
         try
         {
-            // A refresh that finished while this call waited has already cleared the flag, so the
-            // fresh cache is returned instead of querying again.
-            if (!_updatingModules)
+            // A local-only refresh that waited behind one that started after its request returns
+            // that fresh cache instead of querying again; a gallery check always runs.
+            if (!_updateRequested && localState)
                 return _modules ?? [];
+            _updateRequested = false;
 
             var modules = new List<ProductState>();
             var oldModuleState = _modules?.FirstOrDefault(x => x.Name == "Pelsara.ComputeClient");

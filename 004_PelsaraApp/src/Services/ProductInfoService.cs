@@ -19,6 +19,7 @@ public class ProductInfoService : IProductInfoService
     private ProductState[]? _products;
     private readonly SemaphoreSlim _updateProductsLock;
     private bool _isUpdatingProducts;
+    private bool _updateRequested;
 
     public ProductInfoService(ISystemInfoService systemInfoService, ILogger logger)
     {
@@ -150,12 +151,14 @@ public class ProductInfoService : IProductInfoService
         // Set before waiting so GetCachedInstallState and SetStates see the update as started even
         // while it is queued.
         _isUpdatingProducts = true;
+        _updateRequested = true;
         await _updateProductsLock.WaitAsync(cancellationToken);
         try
         {
-            // A queued caller finds the flag cleared by the update that just finished and returns
-            // that result instead of repeating the work.
-            if (!_isUpdatingProducts) return _products ?? [];
+            // A queued local-only caller returns the result of an update that started after its
+            // request instead of repeating the work; an online check always runs.
+            if (!_updateRequested && localState) return _products ?? [];
+            _updateRequested = false;
 
             var products = new List<ProductState>();
 
@@ -212,6 +215,8 @@ public class ProductInfoService : IProductInfoService
                 {
                     _logger.LogDebug("System is offline - skipping online check"
                     );
+                    // The known states stay cached instead of being replaced by an empty list.
+                    return _products ?? [];
                 }
             }
 

@@ -33,6 +33,7 @@ public class VirtualDiskReaderService : IVirtualDiskReaderService, IHasInitializ
     private readonly SemaphoreSlim _loadDisksLock = new(1, 1);
     private readonly AtomSeq<ObservableVirtualDisk> _virtualDisks = AtomSeq<ObservableVirtualDisk>();
     private ClientWithConfiguration? _usedClient;
+    private bool _refreshRequested;
 
     public VirtualDiskReaderService(
         IPelsaraConfigurationReaderService configurationReaderService,
@@ -54,20 +55,24 @@ public class VirtualDiskReaderService : IVirtualDiskReaderService, IHasInitializ
     public async Task RefreshVirtualDisks(CancellationToken cancellationToken)
     {
         LoadingDisks = true;
+        _refreshRequested = true;
         _messenger.Send(new VirtualDisksChanged(true));
 
         await _loadDisksLock.WaitAsync(cancellationToken);
         ClientWithConfiguration? currentClient = null;
         try
         {
-            // A refresh queued behind a running one returns without loading again.
-            if (!LoadingDisks)
+            // A refresh queued behind a running one returns when a refresh that started after its
+            // request has loaded already.
+            if (!_refreshRequested)
                 return;
+            _refreshRequested = false;
 
             currentClient = _configurationReaderService.CurrentClient;
             var credentials = _configurationReaderService.GetCurrentCredentials();
             if (currentClient is null || credentials is null)
             {
+                _usedClient = null;
                 ClearDisks();
                 return;
             }

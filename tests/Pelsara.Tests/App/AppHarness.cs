@@ -90,6 +90,20 @@ sealed class AppHarness : IDisposable
     public async Task<Operation> Finish(Operation operation) =>
         (await Factory().CreateOperationsClient().WaitForCompletionAsync(operation.Id, CancellationToken.None))!;
 
+    /// <summary>Ends an untracked operation on the stand-in at once: its second read does the work.</summary>
+    public void End(string operationId)
+    {
+        var operations = Factory().CreateOperationsClient();
+        for (var i = 0; i < 2; i++) operations.GetAsync(operationId).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Waits up to 10 s for a state that a refresh started elsewhere brings.</summary>
+    public static async Task<bool> Eventually(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
+        return condition();
+    }
+
     private TaskCompletionSource<OperationCompleted> Done(string id) =>
         _done.GetOrAdd(id, _ => new TaskCompletionSource<OperationCompleted>(TaskCreationOptions.RunContinuationsAsynchronously));
 

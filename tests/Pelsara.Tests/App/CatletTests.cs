@@ -1,4 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Pelsara.App.Messages;
 using Pelsara.App.Services;
 using CatletStopMode = Pelsara.ComputeClient.Models.CatletStopMode;
 using Pelsara.ConfigModel.Catlets;
@@ -63,5 +65,39 @@ public class CatletTests
         Assert.Equal(catlet.Id, (await h.Completed(delete.Id)).Operation.CatletId);
         await reader.RefreshCatlets(Ct);
         Assert.Empty(reader.Catlets);
+    }
+
+    [Fact]
+    public async Task The_list_loads_again_for_a_refresh_asked_while_loading_and_for_a_client_chosen_again()
+    {
+        using var h = new AppHarness();
+        await h.Connect();
+        await h.Connections.ClearDefaultAsync("default", Ct);
+        var reader = new CatletReaderService(h.Reader, h.SystemInfo, h.Monitor, NullLogger.Instance, h.Env, h.Messenger);
+        var deploy = await new CatletDeploymentService(h.Reader, h.Monitor, NullLogger<CatletDeploymentService>.Instance, h.Env)
+            .DeployCatlet(new CatletConfig { Name = "web" }, new Dictionary<string, string>(), Ct);
+        var id = (await h.Completed(deploy.Id)).Operation.CatletId!;
+
+        // A stop ends after a refresh has listed the catlets; its completion asks for a refresh.
+        var stop = (await h.Factory().CreateCatletsClient()
+            .StopAsync(id, new Pelsara.ComputeClient.Models.StopCatletRequestBody(CatletStopMode.Shutdown))).Value;
+        Task? queued = null;
+        h.Messenger.Register<AppHarness, CatletsChanged>(h, (_, m) =>
+        {
+            if (m.Loading || queued is not null) return;
+            h.End(stop.Id);
+            queued = reader.RefreshCatlets(Ct);
+        });
+        await reader.RefreshCatlets(Ct);
+        await queued!;
+        Assert.Equal("Stopped", reader.Catlets.Single().Status);
+
+        // No client (the list is cleared), then the same client again.
+        reader.Initialize();
+        var client = h.Reader.CurrentClient;
+        h.Reader.SetCurrentClient(null);
+        Assert.True(await AppHarness.Eventually(() => h.Reader.CurrentClient is null && !reader.Catlets.Any()));
+        h.Reader.SetCurrentClient(client);
+        Assert.True(await AppHarness.Eventually(() => reader.Catlets.Any()));
     }
 }

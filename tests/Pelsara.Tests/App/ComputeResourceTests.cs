@@ -1,4 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Pelsara.App.Messages;
 using Pelsara.App.Services;
 using Pelsara.ComputeClient.Models;
 using Pelsara.ConfigModel.Catlets;
@@ -33,9 +35,19 @@ public class ComputeResourceTests
         await genes.RefreshLocalGenes(Ct);
         Assert.Equal("sda", genes.LocalGenes.Single().Name);
 
-        Assert.True((await h.Completed((await geneOps.CleanupUnusedGenes()).Id)).Success);
+        // The cleanup ends after a refresh has listed the genes; its completion asks for a refresh.
+        var cleanup = await geneOps.CleanupUnusedGenes();
+        Task? queued = null;
+        h.Messenger.Register<AppHarness, GenesChanged>(h, (_, m) =>
+        {
+            if (m.Loading || queued is not null) return;
+            h.End(cleanup.Id);
+            queued = genes.RefreshLocalGenes(Ct);
+        });
         await genes.RefreshLocalGenes(Ct);
+        await queued!;
         Assert.Empty(genes.LocalGenes);
+        Assert.True((await h.Completed(cleanup.Id)).Success);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Pelsara.App.Messages;
 using Pelsara.App.Services;
 using Pelsara.IdentityModel.Clients.Internal;
 
@@ -55,5 +57,28 @@ public class IdentityClientTests
         Assert.True(reader.ClientAuthFailed);
         Assert.Empty(reader.Clients);
         await Assert.ThrowsAsync<Pelsara.IdentityModel.Clients.AccessTokenException>(() => ops.DeleteClient(robot.Id, Ct));
+    }
+
+    [Fact]
+    public async Task A_connection_changed_while_clients_are_listed_lists_them_again_for_the_new_one()
+    {
+        using var h = new AppHarness();
+        await h.Connect("admin");
+        var ops = new IdentityClientOperationService(h.Reader, NullLogger.Instance, h.Env);
+        var reader = new IdentityClientReaderService(h.Reader, NullLogger.Instance, h.Env, h.Messenger);
+        var robot = await ops.CreateClient("robot", ["identity:write"], false, Ct);
+        await h.Connections.AddProvidedClientAsync(robot.Id, "robot", robot.Key, h.Identity, h.Compute, false, Ct);
+        h.Reader.SetCurrentClient(h.Reader.Clients.Single(c => c.Id == "admin"));
+        reader.Initialize();
+
+        var switched = false;
+        h.Messenger.Register<AppHarness, IdentityClientsChanged>(h, (_, m) =>
+        {
+            if (m.Loading || switched) return;
+            switched = true;
+            h.Reader.SetCurrentClient(h.Reader.Clients.Single(c => c.Id == robot.Id));
+        });
+        await reader.RefreshClients(Ct);
+        Assert.True(await AppHarness.Eventually(() => reader.Clients.SingleOrDefault()?.IsCurrent == true));
     }
 }

@@ -1,5 +1,7 @@
 using Pelsara.App.Core.Network;
+using Microsoft.Extensions.Logging.Abstractions;
 using Pelsara.App.Services;
+using Pelsara.App.ViewModels.ViewData.Installations;
 
 namespace Pelsara.Tests.AppCore;
 
@@ -39,6 +41,26 @@ public class SettingsAndProvidersTests
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    private sealed class Offline(SystemInfoService inner) : ISystemInfoService
+    {
+        public ValueTask<SystemInfo> GetCachedSystemInfo(CancellationToken cancellationToken = default) => inner.GetCachedSystemInfo(cancellationToken);
+        public ValueTask<SystemInfo> UpdateSystemInformation(CancellationToken cancellationToken) => inner.UpdateSystemInformation(cancellationToken);
+        public bool HasInternetConnection() => false;
+        public bool PendingRestart { get => inner.PendingRestart; set => inner.PendingRestart = value; }
+        public void SetSystemInfo(SystemInfo systemInfo) => inner.SetSystemInfo(systemInfo);
+    }
+
+    [Fact]
+    public async Task Known_product_states_stay_after_an_online_refresh_while_offline()
+    {
+        var products = new ProductInfoService(new Offline(new SystemInfoService(new PackageInfo("unpacked", "1.0.0"),
+            NullLogger.Instance)), NullLogger.Instance);
+        ProductState[] known = [new() { Name = "pelsara-zero", InstalledVersion = "1.2.0", AvailableVersion = "1.3.0" }];
+        products.SetStates(known);
+        Assert.Same(known, await products.UpdateInstallState(false, CancellationToken.None));
+        Assert.Same(known, await products.GetCachedInstallState(CancellationToken.None));
     }
 
     [Fact]
