@@ -81,10 +81,12 @@ public sealed class HolderConnection : IHolderConnection, IRecipient<Installatio
             }
 
             // This runs after every attempt, including sustained ones, so consumers always see a
-            // drop and stale data before any retry.
+            // drop and stale data before any retry; topics already degraded to local fallback keep
+            // it.
             SetState(HolderConnectionState.Disconnected);
             Proxy = null;
-            _store.MarkAll(TopicFreshness.Stale);
+            if (!_fallbackMarked)
+                _store.MarkAll(TopicFreshness.Stale);
 
             // The counter is incremented even after a sustained session, so the first wait after a
             // long-lived connection is 1 second.
@@ -136,8 +138,10 @@ public sealed class HolderConnection : IHolderConnection, IRecipient<Installatio
                 subscribeCts.CancelAfter(TimeSpan.FromSeconds(15));
                 var snapshots = await proxy.SubscribeAsync(subscribeCts.Token).ConfigureAwait(false);
                 // Snapshots are applied before the proxy is published and the state is set to
-                // Connected, so consumers never see Connected with unseeded data.
+                // Connected, so consumers never see Connected with unseeded data. Seeded topics are
+                // live again, so a later drop marks them stale and may degrade them anew.
                 _store.ApplyAll(snapshots);
+                _fallbackMarked = false;
             }
 
             Proxy = proxy;

@@ -1,3 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Pelsara.App;
 using Pelsara.App.Replication;
 using Pelsara.App.Rpc;
 using Pelsara.App.Services;
@@ -47,6 +50,26 @@ public class ReplicationTests
         Assert.False(waiting.IsCompleted);
         store.Apply(restarted.GetSnapshot() with { Topic = "other" });
         Assert.Equal("v3", (await waiting).OsVersion);
+    }
+
+    [Fact]
+    public async Task Without_a_holder_the_topics_degrade_to_local_fallback_and_stay_there()
+    {
+        var store = new ReplicatedTopicStore();
+        var authority = new TopicAuthority<SystemInfo>(TopicNames.SystemInfo, (_, _) => default, new TopicRegistry());
+        authority.Publish(Info("v1"));
+        store.Apply(authority.GetSnapshot());
+        var changes = new List<TopicFreshness>();
+        store.GetTopic<SystemInfo>(TopicNames.SystemInfo).Changed += (_, e) => { lock (changes) changes.Add(e.Freshness); };
+        var messenger = new WeakReferenceMessenger();
+        var connection = new HolderConnection(new UserInfo(Guid.NewGuid().ToString("N"), false, false),
+            new PackageInfo("unpacked", "1.0.0"), store, new ClientCallback(store, messenger, new UiDispatch(), NullLogger.Instance),
+            new NullHolderLauncher(), NullLogger<HolderConnection>.Instance, messenger);
+
+        // Failed attempts at 0, 1 and 3 s (the third degrades), the fourth at 8 s.
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(9));
+        await connection.RunAsync(stop.Token);
+        lock (changes) Assert.Equal([TopicFreshness.Stale, TopicFreshness.LocalFallback], changes);
     }
 
     [Fact]
