@@ -55,7 +55,7 @@ public sealed class AccountService : IAccountService
         _messenger = messenger;
     }
 
-    public AccountStatus Status { get; private set; }
+    public AccountStatus Status { get; private set; } = AccountStatus.SignedOut;
     public AccountInfo? Account { get; private set; }
 
     public TokenCredential? GetCredential() => _credential;

@@ -9,7 +9,7 @@ namespace Pelsara.App.Services.Account;
 public interface IAccountService
 {
     /// <summary>
-    /// Starts as SignedIn, the enum default, until a sign-in method sets it.
+    /// Starts as SignedOut until a sign-in method sets it.
     /// </summary>
     AccountStatus Status { get; }
 
