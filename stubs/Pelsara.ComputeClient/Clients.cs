@@ -25,7 +25,10 @@ public class ComputeClientsFactory(PelsaraComputeClientOptions options, Uri? end
     public CatletsClient CreateCatletsClient() => new(C());
     public OperationsClient CreateOperationsClient(string? project = null) => new(C());
     public VersionClient CreateVersionClient() => new(C());
-    public CatletSpecificationsClient CreateCatletSpecificationsClient() => new(C());
+    // Specifications came with API 1.2, which the 2025-12-01-preview client version speaks; older
+    // versions reach no specification path.
+    public CatletSpecificationsClient CreateCatletSpecificationsClient() =>
+        new(C() with { NotFound = options.Version < PelsaraComputeClientOptions.ServiceVersion.V2025_12_01_Preview });
     public ConfigClient CreateConfigClient() => new(C());
     public GenesClient CreateGenesClient() => new(C());
     public ProjectsClient CreateProjectsClient(string? project = null) => new(C());
@@ -37,9 +40,13 @@ public class ComputeClientsFactory(PelsaraComputeClientOptions options, Uri? end
 /// <summary>The server of one endpoint and the id of the client calling it.</summary>
 internal sealed record Caller(ComputeServer Server, string ClientId)
 {
+    /// <summary>Every request answers 404, as a path the requested API version lacks.</summary>
+    public bool NotFound { get; init; }
+
     public Task<Response<T>> Call<T>(CancellationToken ct, Func<ComputeServer, T> call)
     {
         ct.ThrowIfCancellationRequested();
+        if (NotFound) throw new RequestFailedException(404, "Not Found");
         return Task.FromResult(Response.FromValue(call(Server), new ComputeResponse(200)));
     }
 
@@ -49,6 +56,7 @@ internal sealed record Caller(ComputeServer Server, string ClientId)
     private IEnumerable<Page<T>> OnePage<T>(CancellationToken ct, Func<ComputeServer, IEnumerable<T>> list) where T : notnull
     {
         ct.ThrowIfCancellationRequested();
+        if (NotFound) throw new RequestFailedException(404, "Not Found");
         yield return Page<T>.FromValues(list(Server).ToList(), null, new ComputeResponse(200));
     }
 }

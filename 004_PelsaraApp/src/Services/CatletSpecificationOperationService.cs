@@ -194,7 +194,7 @@ public class CatletSpecificationOperationService : ICatletSpecificationOperation
                           ?? throw new InvalidOperationException("No valid client configuration available");
 
         var options = new PelsaraComputeClientOptions(credentials,
-            PelsaraComputeClientOptions.ServiceVersion.V1_0);
+            PelsaraComputeClientOptions.ServiceVersion.V2025_12_01_Preview);
         options.Diagnostics.IsDistributedTracingEnabled = true;
         options.Diagnostics.IsLoggingEnabled = true;
         options.Diagnostics.IsLoggingContentEnabled = true;

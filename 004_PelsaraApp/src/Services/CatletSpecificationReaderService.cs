@@ -173,7 +173,7 @@ public class CatletSpecificationReaderService : ICatletSpecificationReaderServic
         if (credentials is null)
             return null;
 
-        var options = new PelsaraComputeClientOptions(credentials, PelsaraComputeClientOptions.ServiceVersion.V1_0);
+        var options = new PelsaraComputeClientOptions(credentials, PelsaraComputeClientOptions.ServiceVersion.V2025_12_01_Preview);
         options.Diagnostics.IsDistributedTracingEnabled = true;
         options.Diagnostics.IsLoggingEnabled = true;
         options.Diagnostics.IsLoggingContentEnabled = true;
