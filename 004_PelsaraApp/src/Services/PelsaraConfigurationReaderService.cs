@@ -113,13 +113,18 @@ public class PelsaraConfigurationReaderService : IHasInitialize, IPelsaraConfigu
     public void Initialize()
     {
 
-        // The handler calls the async RefreshClients without awaiting it. Its errors inside the
-        // try are reported through the messenger, but failures before the try, such as the system
-        // info lookup, are not observed here.
-        _settings.PropertyChanged += (sender, args) =>
+        // The handler runs the async RefreshClients from an event. Its errors inside the try are
+        // reported there; failures before the try, such as the system info lookup, are reported
+        // here the same way.
+        _settings.PropertyChanged += async (sender, args) =>
         {
             if (args.PropertyName is nameof(_settings.PreferredPelsaraConfigurationName) or nameof(_settings.PelsaraClientId))
-                RefreshClients(CancellationToken.None);
+                try { await RefreshClients(CancellationToken.None); }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Failed to read clients");
+                    _messenger.Send(new ApplicationError(ex, "catlets"));
+                }
         };
     }
 
@@ -337,17 +342,18 @@ public class PelsaraConfigurationReaderService : IHasInitialize, IPelsaraConfigu
     public ClientCredentials? GetCurrentCredentials()
     {
         // CurrentClient reads shared state each time it is accessed, so a refresh running in
-        // between can change it.
-        if (CurrentClient is null) return null;
+        // between can change it; it is read once here.
+        var currentClient = CurrentClient;
+        if (currentClient is null) return null;
 
         // lookup current client
         var lookUp = new ClientCredentialsLookup(_environment);
-        if (CurrentClient.IsSystemClient)
+        if (currentClient.IsSystemClient)
         {
-            return lookUp.GetSystemClientCredentials(CurrentClient.Configuration);
+            return lookUp.GetSystemClientCredentials(currentClient.Configuration);
         }
 
-        return lookUp.GetCredentialsByClientId(CurrentClient.Id, CurrentClient.Configuration);
+        return lookUp.GetCredentialsByClientId(currentClient.Id, currentClient.Configuration);
     }
 
     public ClientCredentials? GetCredentialsByClientId(string clientId)

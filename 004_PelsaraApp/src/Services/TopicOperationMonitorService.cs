@@ -210,8 +210,10 @@ public sealed class TopicOperationMonitorService : IOperationMonitorService
                     ct.KnownCompletedIds.Add(id);
                     ct.Forwarded.Remove(id);
                 }
-                // Ops forwarded while the holder was down are resubmitted below.
-                resubmit.AddRange(ct.Forwarded);
+                // Ops forwarded while the holder was down are resubmitted below, unless the holder
+                // lists them already.
+                resubmit.AddRange(ct.Forwarded.Where(id =>
+                    !e.Value.Pending.Concat(e.Value.Completed).Any(o => o.Id == id)));
                 // Clearing the flag lets a later fallback push adopt operations again.
                 ct.InFallback = false;
             }

@@ -33,7 +33,7 @@ public partial class TutorialService : ITutorialService
             var htmlContent = await httpClient.GetStringAsync(TutorialsUrl, cancellationToken);
             return ParseTutorialsFromHtml(htmlContent);
         }
-        catch (TaskCanceledException)
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             Logger.LogWarning("Tutorial fetch timed out");
             return null;
