@@ -97,13 +97,6 @@ sealed class AppHarness : IDisposable
         for (var i = 0; i < 2; i++) operations.GetAsync(operationId).GetAwaiter().GetResult();
     }
 
-    /// <summary>Waits up to 10 s for a state that a refresh started elsewhere brings.</summary>
-    public static async Task<bool> Eventually(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        return condition();
-    }
-
     private TaskCompletionSource<OperationCompleted> Done(string id) =>
         _done.GetOrAdd(id, _ => new TaskCompletionSource<OperationCompleted>(TaskCreationOptions.RunContinuationsAsynchronously));
 

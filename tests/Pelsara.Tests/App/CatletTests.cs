@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Pelsara.App.Messages;
 using Pelsara.App.Services;
+using Pelsara.Tests.ViewModels;
 using CatletStopMode = Pelsara.ComputeClient.Models.CatletStopMode;
 using Pelsara.ConfigModel.Catlets;
 using Pelsara.ConfigModel.Variables;
@@ -96,8 +97,8 @@ public class CatletTests
         reader.Initialize();
         var client = h.Reader.CurrentClient;
         h.Reader.SetCurrentClient(null);
-        Assert.True(await AppHarness.Eventually(() => h.Reader.CurrentClient is null && !reader.Catlets.Any()));
+        await PageHarness.Until(() => h.Reader.CurrentClient is null && !reader.Catlets.Any());
         h.Reader.SetCurrentClient(client);
-        Assert.True(await AppHarness.Eventually(() => reader.Catlets.Any()));
+        await PageHarness.Until(() => reader.Catlets.Any());
     }
 }

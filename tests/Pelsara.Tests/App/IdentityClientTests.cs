@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Pelsara.App.Messages;
 using Pelsara.App.Services;
+using Pelsara.Tests.ViewModels;
 using Pelsara.IdentityModel.Clients.Internal;
 
 namespace Pelsara.Tests.AppCore;
@@ -79,6 +80,6 @@ public class IdentityClientTests
             h.Reader.SetCurrentClient(h.Reader.Clients.Single(c => c.Id == robot.Id));
         });
         await reader.RefreshClients(Ct);
-        Assert.True(await AppHarness.Eventually(() => reader.Clients.SingleOrDefault()?.IsCurrent == true));
+        await PageHarness.Until(() => reader.Clients.SingleOrDefault()?.IsCurrent == true);
     }
 }
