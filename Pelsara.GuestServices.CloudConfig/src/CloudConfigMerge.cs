@@ -236,7 +236,7 @@ public static class CloudConfigMerge
         var second = prepend ? left : right;
 
         // when appending, second's objects are merged on top of first's at first's position
-        var second_merges_into_first = !prepend;
+        var secondMergesIntoFirst = !prepend;
 
         // The capacity is an upper bound. Each entry merged by name makes the result one shorter
         // than left.Count + right.Count.
@@ -265,7 +265,7 @@ public static class CloudConfigMerge
                 // example, with Append, left [u1{Shell=sh}] and right [u1{Shell=bash}, u2] gives
                 // [u1{Shell=bash}, u2]. With Prepend, the same input gives [u1{Shell=bash}] with
                 // u2 ahead of it, because right's entries come first.
-                result[existingIndex] = second_merges_into_first
+                result[existingIndex] = secondMergesIntoFirst
                     ? merge(result[existingIndex], item, options)!
                     : merge(item, result[existingIndex], options)!;
             }
