@@ -103,7 +103,7 @@ sealed class PageHarness : IViewModelFactory, IDisposable
         return dialog;
     }
 
-    /// <summary>What the browser page reads (with the options of 002's BrowserAppBridge).</summary>
+    /// <summary>What the browser page reads (with the options of Pelsara.App's BrowserAppBridge).</summary>
     public static JsonNode View(IViewDataProvider page) => JsonSerializer.SerializeToNode(page.GetViewData(),
         new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })!;
 
