@@ -86,11 +86,11 @@ public sealed class HolderRpcTarget(
         }
 
         // Installation finished: re-read the cached system state right away.
-        await _registry.GetAuthority("system-info")
+        await _registry.GetAuthority(TopicNames.SystemInfo)
             .InvalidateAsync(TopicRefreshKind.Local, cancellationToken);
-        await _registry.GetAuthority("product-state")
+        await _registry.GetAuthority(TopicNames.ProductState)
             .InvalidateAsync(TopicRefreshKind.Local, cancellationToken);
-        await _registry.GetAuthority("module-state")
+        await _registry.GetAuthority(TopicNames.ModuleState)
             .InvalidateAsync(TopicRefreshKind.Local, cancellationToken);
         // Clients are told installation ended only after all three topics are refreshed, so they
         // see post-install state.

@@ -35,7 +35,7 @@ public sealed class TopicModulesInfoService : IModulesInfoService
         _store = store;
         _log = log;
 
-        _topic = store.GetTopic<ProductState[]>("module-state");
+        _topic = store.GetTopic<ProductState[]>(TopicNames.ModuleState);
         // Every replicated update is also pushed into the local service, so the fallback path
         // starts from current data.
         _topic.Changed += (_, e) =>
@@ -43,7 +43,7 @@ public sealed class TopicModulesInfoService : IModulesInfoService
             _decorated.SetStates(e.Value);
             // The change message is sent on the UI thread because listeners may touch UI state.
             uiDispatch.Invoke(() =>
-                messenger.Send(new SystemStateChanged("module-state")));
+                messenger.Send(new SystemStateChanged(TopicNames.ModuleState)));
         };
     }
 
@@ -72,7 +72,7 @@ public sealed class TopicModulesInfoService : IModulesInfoService
                 cts.CancelAfter(TimeSpan.FromMinutes(2));
 
                 var refreshed = await rpc.RefreshTopicAsync(
-                    "module-state",
+                    TopicNames.ModuleState,
                     onlineRefresh: !localState,
                     cts.Token);
 

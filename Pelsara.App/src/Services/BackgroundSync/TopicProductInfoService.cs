@@ -26,14 +26,14 @@ public sealed class TopicProductInfoService : IProductInfoService
         _holder = holder;
         _store = store;
         _log = log;
-        _topic = store.GetTopic<ProductState[]>("product-state");
+        _topic = store.GetTopic<ProductState[]>(TopicNames.ProductState);
 
         // Topic changes push into the decorated service so its local cache matches the holder,
         // then notify the UI on the dispatcher because the event can arrive on a non-UI thread.
         _topic.Changed += (_, e) =>
         {
             _decorated.SetStates(e.Value);
-            uiDispatch.Invoke(() => messenger.Send(new SystemStateChanged("product-state")));
+            uiDispatch.Invoke(() => messenger.Send(new SystemStateChanged(TopicNames.ProductState)));
         };
     }
 
@@ -66,7 +66,7 @@ public sealed class TopicProductInfoService : IProductInfoService
 
                 // The holder's flag is the inverse of localState, so localState true asks the
                 // holder for a refresh without its own extended check.
-                var snapshot = await proxy.RefreshTopicAsync("product-state", !localState, cts.Token);
+                var snapshot = await proxy.RefreshTopicAsync(TopicNames.ProductState, !localState, cts.Token);
                 // Applying the snapshot to the store raises Changed, which also updates the
                 // decorated service and the UI before the value is read back.
                 _store.Apply(snapshot);

@@ -25,7 +25,7 @@ public sealed class TopicSystemInfoService : ISystemInfoService
         _holder = holder;
         _store = store;
         _log = log;
-        _topic = store.GetTopic<SystemInfo>("system-info");
+        _topic = store.GetTopic<SystemInfo>(TopicNames.SystemInfo);
 
         // Keeps the decorated service in step with the holder and signals the UI on its
         // dispatcher.
@@ -37,7 +37,7 @@ public sealed class TopicSystemInfoService : ISystemInfoService
             if (e.Value.HasPendingRestart)
                 _decorated.PendingRestart = true;
 
-            uiDispatch.Invoke(() => messenger.Send(new SystemStateChanged("system-info")));
+            uiDispatch.Invoke(() => messenger.Send(new SystemStateChanged(TopicNames.SystemInfo)));
         };
     }
 
@@ -63,7 +63,7 @@ public sealed class TopicSystemInfoService : ISystemInfoService
                 // local collection.
                 cts.CancelAfter(TimeSpan.FromMinutes(2));
 
-                var snapshot = await proxy.RefreshTopicAsync("system-info", false, cts.Token);
+                var snapshot = await proxy.RefreshTopicAsync(TopicNames.SystemInfo, false, cts.Token);
                 // Apply raises Changed, so the decorated service and UI are updated before the
                 // topic is read back.
                 _store.Apply(snapshot);
