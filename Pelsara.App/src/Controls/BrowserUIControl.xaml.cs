@@ -82,12 +82,12 @@ public partial class BrowserUIControl : IRecipient<PageStateChanged>, IBridgeOwn
         try
         {
             //load component archive
-            var canLoad = Application.GetResourceStream(new Uri("ui.zip", UriKind.Relative));
-            if (canLoad != null)
+            var uiResource = Application.GetResourceStream(new Uri("ui.zip", UriKind.Relative));
+            if (uiResource != null)
             {
                 // The resource stream stays open for the archive's lifetime because entries are
                 // read lazily on each request.
-                _componentArchive = new ZipArchive(canLoad.Stream, ZipArchiveMode.Read);
+                _componentArchive = new ZipArchive(uiResource.Stream, ZipArchiveMode.Read);
             }
         }
         catch (Exception ex)

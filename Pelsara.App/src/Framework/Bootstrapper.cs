@@ -134,8 +134,8 @@ public class Bootstrapper : IBootstrapper
                 var commonAppData =
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-                var erypAppData = Path.Combine(commonAppData, "pelsara");
-                var commonAppSettings = Path.Combine(erypAppData, "app", "appSettings.json");
+                var pelsaraAppData = Path.Combine(commonAppData, "pelsara");
+                var commonAppSettings = Path.Combine(pelsaraAppData, "app", "appSettings.json");
                 c.AddJsonFile(commonAppSettings, optional: true, reloadOnChange: true);
             })
             .ConfigureServices((services) =>

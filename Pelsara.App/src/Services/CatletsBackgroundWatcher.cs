@@ -34,13 +34,13 @@ public class CatletsBackgroundWatcher : BackgroundService, IRecipient<Installati
             // startup is not missed.
             _messenger.Register(this);
             await UpdateCatlets(stoppingToken);
-            using var clientsUpdater = new PeriodicTimer(TimeSpan.FromMinutes(1));
+            using var catletsUpdater = new PeriodicTimer(TimeSpan.FromMinutes(1));
             
             try
             {
                 // Cancellation of stoppingToken ends the loop through OperationCanceledException,
                 // which is swallowed so shutdown is not logged as a failure.
-                while (await clientsUpdater.WaitForNextTickAsync(stoppingToken))
+                while (await catletsUpdater.WaitForNextTickAsync(stoppingToken))
                 {
                    await UpdateCatlets(stoppingToken);
                 }

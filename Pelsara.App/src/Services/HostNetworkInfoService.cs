@@ -62,18 +62,18 @@ if ($def) {
                 var line = record?.ToString();
                 if (string.IsNullOrWhiteSpace(line)) continue;
 
-                var p = line.Split('\t');
+                var fields = line.Split('\t');
                 // Adapter lines may have fewer fields, so each field is read only when present and
                 // defaults to empty.
-                if (p.Length >= 2 && p[0] == "A")
+                if (fields.Length >= 2 && fields[0] == "A")
                 {
-                    var name = p[1];
+                    var name = fields[1];
                     if (string.IsNullOrWhiteSpace(name)) continue;
-                    var media = p.Length > 2 ? p[2] : "";
-                    var status = p.Length > 3 ? p[3] : "";
-                    var address = p.Length > 4 ? p[4] : "";
-                    var prefixText = p.Length > 5 ? p[5] : "";
-                    var gateway = p.Length > 6 ? p[6] : "";
+                    var media = fields.Length > 2 ? fields[2] : "";
+                    var status = fields.Length > 3 ? fields[3] : "";
+                    var address = fields.Length > 4 ? fields[4] : "";
+                    var prefixText = fields.Length > 5 ? fields[5] : "";
+                    var gateway = fields.Length > 6 ? fields[6] : "";
 
                     // Only media types containing "802.11" count as wifi; everything else,
                     // including an empty value, is reported as ethernet.
@@ -92,19 +92,19 @@ if ($def) {
                         network,
                         string.IsNullOrWhiteSpace(gateway) ? null : gateway));
                 }
-                else if (p.Length >= 2 && p[0] == "S")
+                else if (fields.Length >= 2 && fields[0] == "S")
                 {
-                    var name = p[1];
+                    var name = fields[1];
                     if (string.IsNullOrWhiteSpace(name) || string.Equals(name, OverlaySwitchName, StringComparison.OrdinalIgnoreCase))
                         continue;
                     switches.Add(new HyperVSwitch(name));
                 }
-                else if (p.Length >= 4 && p[0] == "H")
+                else if (fields.Length >= 4 && fields[0] == "H")
                 {
-                    if (string.IsNullOrWhiteSpace(p[1])) continue;
-                    if (!int.TryParse(p[2], out var prefix)) continue;
-                    primaryNetwork = ToNetworkCidr(p[1], prefix);
-                    primaryGateway = string.IsNullOrWhiteSpace(p[3]) ? null : p[3];
+                    if (string.IsNullOrWhiteSpace(fields[1])) continue;
+                    if (!int.TryParse(fields[2], out var prefix)) continue;
+                    primaryNetwork = ToNetworkCidr(fields[1], prefix);
+                    primaryGateway = string.IsNullOrWhiteSpace(fields[3]) ? null : fields[3];
                 }
             }
         }

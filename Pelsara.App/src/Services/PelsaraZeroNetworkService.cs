@@ -103,7 +103,7 @@ public class PelsaraZeroNetworkService(ILogger<PelsaraZeroNetworkService> logger
 
             var messages = new List<ImportMessage>();
             string? errorMessage = null;
-            int? reportedExitCode = default!;
+            int? reportedExitCode = null;
             try
             {
                 // Stdout is newline-delimited JSON; each line is reported to progress as soon as
@@ -200,11 +200,11 @@ public class PelsaraZeroNetworkService(ILogger<PelsaraZeroNetworkService> logger
             return overridePath;
         }
 
-        var routePath = PelsaraZeroStatus.GetRunningExePath(log);
-        if (!string.IsNullOrWhiteSpace(routePath) && File.Exists(routePath))
+        var runningPath = PelsaraZeroStatus.GetRunningExePath(log);
+        if (!string.IsNullOrWhiteSpace(runningPath) && File.Exists(runningPath))
         {
-            log?.LogDebug("Using the running pelsara-zero instance: {Path}", routePath);
-            return routePath;
+            log?.LogDebug("Using the running pelsara-zero instance: {Path}", runningPath);
+            return runningPath;
         }
 
         // Standard install location
