@@ -170,7 +170,7 @@ public partial class ConnectionSwitcher : UserControl
         var fg = TryFindResource("TextOnAccentFillColorPrimaryBrush") as Brush
                  ?? Brushes.White;
 
-        var border = new Border
+        return new Border
         {
             Width = size,
             Height = size,
@@ -186,6 +186,5 @@ public partial class ConnectionSwitcher : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             }
         };
-        return border;
     }
 }

@@ -464,7 +464,7 @@ public partial class ShellView :
                 currentView = currentView.CurrentChildView;
                 // Just in case to avoid infinite loops
 
-                if ((watchDog = watchDog + 1) > 20)
+                if (++watchDog > 20)
                 {
                     Log.Logger.Error("Deep loop detected in navigation view model assignment, breaking after 20 iterations");
                     break;
