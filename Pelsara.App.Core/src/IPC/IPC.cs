@@ -25,7 +25,7 @@ public static class PipeMessages
         var msg = JsonSerializer.Serialize(new MessageEnvelope()
         {
             Message = message,
-            Data = System.Text.Json.JsonSerializer.SerializeToElement(data)
+            Data = JsonSerializer.SerializeToElement(data)
         });
 
         await using var writer = new StreamWriter(stream, leaveOpen: true);
@@ -42,7 +42,7 @@ public static class PipeMessages
         try
         {
             return envelope is { } ? 
-                System.Text.Json.JsonSerializer.Deserialize<T>(envelope.Data) 
+                JsonSerializer.Deserialize<T>(envelope.Data) 
                 : default;
         }
         catch (Exception)

@@ -46,9 +46,9 @@ public class InterProcessConnection : IInterProcessConnection, IAsyncDisposable
 
         // The 5 second limit covers only the write; the drain and the reply read wait on the
         // caller's token alone.
-        using var initCts = new CancellationTokenSource(5000);
+        using var writeCts = new CancellationTokenSource(5000);
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(
-            initCts.Token, cancellation);
+            writeCts.Token, cancellation);
 
         await using var writer = new StreamWriter(_pipeStream, leaveOpen: true) { AutoFlush = true };
         await writer.WriteLineAsync(requestMessage).WaitAsync(cts.Token);
