@@ -73,7 +73,7 @@ internal sealed class ReplicatedTopic<T> : IReplicatedTopic<T>, IReplicatedTopic
             freshness = _freshness;
 
             // Waiters are only ever completed with a non-null value.
-            if (value is not null && _firstValue is { Task.IsCompleted: false } pending)
+            if (value is not null && _firstValue is { Task.IsCompleted: false })
                 firstValue = _firstValue;
         }
 

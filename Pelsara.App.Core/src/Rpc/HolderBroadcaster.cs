@@ -97,7 +97,7 @@ public sealed class HolderBroadcaster : IHolderBroadcaster, IDisposable
                 if (_sessions.TryRemove(id, out _))
                 {
                     try { session.Disconnect(); }
-                    catch (Exception ex2) { _logger.LogDebug(ex2, "Failed to disconnect holder client {id}", id); }
+                    catch (Exception disconnectEx) { _logger.LogDebug(disconnectEx, "Failed to disconnect holder client {id}", id); }
                 }
             }
         }
