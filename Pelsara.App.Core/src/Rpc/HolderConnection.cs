@@ -17,7 +17,7 @@ public sealed class HolderConnection : IHolderConnection, IRecipient<Installatio
     private const long SustainedConnectionMs = 30_000;
 
     /// <summary>
-    /// A failure streak of 1 gives a 1-second wait, 2 gives 2 seconds, and 6 or more stay capped at
+    /// A failure streak of 1 gives a 1-second wait, 2 gives 2 seconds, and 5 or more stay capped at
     /// 30 seconds.
     /// </summary>
     private static readonly TimeSpan[] Backoff =
