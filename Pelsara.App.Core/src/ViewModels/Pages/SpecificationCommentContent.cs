@@ -7,6 +7,6 @@ public partial class SpecificationCommentContent : ObservableObject
     /// <summary>
     /// Bound to the comment editor so edits raise change notifications.
     /// </summary>
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _comment = "";
 }

@@ -163,7 +163,7 @@ public abstract partial class CatletConfigViewModelBase(
             var expandedConfig = expandResult?.Configuration;
             if (expandedConfig.HasValue)
             {
-                var parentConfig = (CatletConfig)CatletConfigJsonSerializer.Deserialize(expandedConfig.Value);
+                var parentConfig = CatletConfigJsonSerializer.Deserialize(expandedConfig.Value);
                 // the expanded config still has the artificial name.
                 parentConfig.Name = parent;
                 ParentConfig = parentConfig;

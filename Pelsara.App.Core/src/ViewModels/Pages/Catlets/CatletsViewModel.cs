@@ -164,7 +164,7 @@ public class CatletsViewModel : PelsaraResourceViewModelBase<ObservableCatlet>,
     public override object GetViewData()
     {
         // All three API capability flags come from the same version-1.2 check.
-        var vd = new ViewData(CurrentClient,
+        return new ViewData(CurrentClient,
             _catletReaderService.ClientAuthFailed,
             Clients.ToArray(),
             ResourceCollection.ToArray(),
@@ -176,7 +176,6 @@ public class CatletsViewModel : PelsaraResourceViewModelBase<ObservableCatlet>,
             _specsSupported,
             _specsSupported,
             CatletSpecificationMap());
-        return vd;
     }
 
     public override void HandleCommand(string command, string data)

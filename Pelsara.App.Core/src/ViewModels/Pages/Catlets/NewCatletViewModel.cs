@@ -326,8 +326,7 @@ public partial class NewCatletViewModel : CatletConfigViewModelBase,
                         null)
                     .GetUserClient();
 
-            var searchKeysResponse = await client.GetSearchKeysAsync();
-            SearchApiKeys = searchKeysResponse;
+            SearchApiKeys = await client.GetSearchKeysAsync();
         }
         catch (System.Exception ex){
             SearchApiKeys = new GetSearchKeysResponse("");

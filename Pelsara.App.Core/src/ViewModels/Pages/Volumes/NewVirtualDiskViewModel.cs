@@ -82,7 +82,7 @@ public partial class NewVirtualDiskViewModel(
     {
         // This is a snapshot of the current property values, so the view must ask again after any
         // change.
-        ViewData data = new(
+        return new ViewData(
             VolumeName,
             SizeInGb,
             ProjectName,
@@ -94,7 +94,6 @@ public partial class NewVirtualDiskViewModel(
             SelectedProject,
             AvailableEnvironments,
             AvailableDatastores);
-        return data;
     }
 
     private async Task GetConfigOptions()
@@ -245,12 +244,11 @@ public partial class NewVirtualDiskViewModel(
 
             // The size travels as a long in the request JSON, but the volume service takes an int,
             // so it is narrowed before the call.
-            var size = (long)request.Size;
             await _volumeOperationService.CreateVirtualDisk(
                 project.Id,
                 request.Name,
                 request.Location,
-                (int)size,
+                (int)request.Size,
                 request.Environment,
                 request.Store);
 
