@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using Dbosoft.MVVM;
 using Pelsara.App.Messages;
+using Pelsara.App.Replication;
 using Pelsara.App.Services;
 using Pelsara.App.ViewModels.ViewData.Installations;
 using Microsoft.Extensions.Logging;
@@ -141,7 +142,7 @@ public partial class AppsViewModel : PageViewModel, IRecipient<SystemStateChange
     public void Receive(SystemStateChanged message)
     {
         // Only product and module state topics affect this page; other pushed changes are ignored.
-        if (message.Topic is not ("product-state" or "module-state"))
+        if (message.Topic is not (TopicNames.ProductState or TopicNames.ModuleState))
             return;
 
         // Fire-and-forget: RefreshFromCachedState catches its own exceptions, so nothing escapes

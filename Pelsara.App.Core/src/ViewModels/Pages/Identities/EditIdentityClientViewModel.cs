@@ -38,17 +38,17 @@ public class EditIdentityClientViewModel : PelsaraClientViewModelBase
 
     public override object? GetViewData()
     {
-        var c = ClientToEdit;
+        var client = ClientToEdit;
         // A client counts as super admin only if one of its roles matches this id, compared
         // case-insensitively; a null client or null role list yields false.
-        var isSuperAdmin = c?.Roles?.Any(r =>
-            string.Equals(r, "e5e83176-7543-4d01-baea-08a00ea064a6", System.StringComparison.OrdinalIgnoreCase)) == true;
+        var isSuperAdmin = client?.Roles?.Any(r =>
+            string.Equals(r, IdentityScopeCatalog.SuperAdminRoleId, System.StringComparison.OrdinalIgnoreCase)) == true;
 
         return new ViewData(
-            ClientId: c?.Id ?? "",
-            Name: c?.Name ?? "",
+            ClientId: client?.Id ?? "",
+            Name: client?.Name ?? "",
             KnownScopes: IdentityScopeCatalog.Scopes.ToArray(),
-            SelectedScopes: c?.AllowedScopes?.ToArray() ?? [],
+            SelectedScopes: client?.AllowedScopes?.ToArray() ?? [],
             IsSuperAdmin: isSuperAdmin,
             IsSaving: _isSaving);
     }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Pelsara.App.Services;
 using Pelsara.App.ViewModels.Pages.Catlets;
 using Pelsara.IdentityClient.Models;
 using System.Text.Json.Serialization;
@@ -43,8 +44,8 @@ public partial class ObservableIdentityClient : ObservableObject, IEquatable<Obs
     private void UpdateComputedProperties()
     {
         // Null roles give false; role ids match without regard to case.
-        IsSuperAdmin = Value.Roles?.Any(r => string.Equals(r, "e5e83176-7543-4d01-baea-08a00ea064a6", StringComparison.OrdinalIgnoreCase)) == true;
-        IsSystemClient = string.Equals(Value.Id, "system-client", StringComparison.OrdinalIgnoreCase);
+        IsSuperAdmin = Value.Roles?.Any(r => string.Equals(r, IdentityScopeCatalog.SuperAdminRoleId, StringComparison.OrdinalIgnoreCase)) == true;
+        IsSystemClient = string.Equals(Value.Id, IdentityClientReaderService.SystemClientId, StringComparison.OrdinalIgnoreCase);
         // A null or empty connection id never marks a client as current.
         IsCurrent = !string.IsNullOrEmpty(_currentConnectionClientId)
                     && string.Equals(Value.Id, _currentConnectionClientId, StringComparison.OrdinalIgnoreCase);
