@@ -18,8 +18,8 @@ public static class ObservableCollectionExtensions
     public static void ReplaceWith<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
         where T : IEquatable<T>, IUpdateable<T> =>
         collection.ReplaceWith(items,
-            (one, two) => one.Equals(two),
-            (update, old) => old.Update(update));
+            (existing, target) => existing.Equals(target),
+            (target, existing) => existing.Update(target));
 
     /// <summary>
     /// Reconciles the collection to match <paramref name="items"/>, reusing

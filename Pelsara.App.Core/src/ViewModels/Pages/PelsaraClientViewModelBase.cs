@@ -42,9 +42,9 @@ public abstract class PelsaraClientViewModelBase : PageViewModel
         options.Diagnostics.IsLoggingContentEnabled = true;
         options.Diagnostics.LoggedHeaderNames.Add("api-supported-versions");
 
-        var ep = new EndpointLookup(Environment);
+        var endpointLookup = new EndpointLookup(Environment);
 
-        var endpoint = ep.GetEndpoint("compute", credentials.Configuration);
+        var endpoint = endpointLookup.GetEndpoint("compute", credentials.Configuration);
         return new ComputeClientsFactory(options, endpoint);
     }
 

@@ -188,15 +188,15 @@ public abstract partial class PelsaraResourceViewModelBase<TObservableResource> 
         {
             // The saved id is "configuration;id", e.g. configuration "default" and id "abc" give
             // "default;abc"; no client saves an empty string.
-            var newClient = CurrentClient is not null
+            var newClientId = CurrentClient is not null
                 ? CurrentClient.Configuration + ";" + CurrentClient.Id
                 : "";
 
             // Saving only on a real change avoids writing settings again when the same client is
             // set or loaded again.
-            if (Settings.PelsaraClientId != newClient)
+            if (Settings.PelsaraClientId != newClientId)
             {
-                Settings.PelsaraClientId = newClient;
+                Settings.PelsaraClientId = newClientId;
                 Settings.Save();
             }
 

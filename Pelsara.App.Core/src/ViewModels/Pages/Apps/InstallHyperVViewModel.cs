@@ -105,7 +105,7 @@ public class InstallHyperVViewModel : InstallationViewModel
 
                 Logger.LogDebug("Running hyper-v installation script");
 
-                var containsWindowsFeature = await RunInstallationScript(@"$needsRestart = $false
+                var restartRequired = await RunInstallationScript(@"$needsRestart = $false
 
 $ErrorActionPreference = ""Stop""
 
@@ -205,7 +205,7 @@ return $needsRestart", new Dictionary<string, object>(), false);
                 // A reboot is pending from this run, so the flag is set before the cached info is
                 // read and the step is moved to Restart. Passing true to RefreshInstallationState
                 // below then keeps it from overwriting the Restart step.
-                if (containsWindowsFeature)
+                if (restartRequired)
                 {
                     _systemInfoService.PendingRestart = true;
                     var systemInfoAfterInstall = await _systemInfoService.GetCachedSystemInfo(CancellationToken);
@@ -220,7 +220,7 @@ return $needsRestart", new Dictionary<string, object>(), false);
                     InstallationState = InstallationState?.SetStep(InstallationStep.Restart);
                 }
 
-                await RefreshInstallationState(containsWindowsFeature);
+                await RefreshInstallationState(restartRequired);
 
                 // Any step below Restart means no reboot is pending; an error drops the page back
                 // to None so the user can run the installation again.

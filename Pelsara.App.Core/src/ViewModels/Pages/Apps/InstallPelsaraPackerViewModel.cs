@@ -21,7 +21,7 @@ public partial class InstallPelsaraPackerViewModel : InstallationViewModel
     private bool _startInstallation;
 
     [ObservableProperty]
-    private ProductState product;
+    private ProductState _product;
     private readonly IProductInfoService _productInfoService;
 
     public InstallPelsaraPackerViewModel(IMessenger messenger, 
@@ -73,18 +73,18 @@ public partial class InstallPelsaraPackerViewModel : InstallationViewModel
 
                 if (InstallationState is { HasError: false })
                 {
-                    var eryphpackerBin = System.IO.Path.Combine(
+                    var packerBinPath = System.IO.Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                         "pelsara", "packer", "bin");
 
                     var path = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User);
                     // This is a substring check, so a folder already present is not appended
                     // again.
-                    if (path == null || !path.Contains(eryphpackerBin))
+                    if (path == null || !path.Contains(packerBinPath))
                     {
                         // An empty or missing PATH becomes just the folder. For "C:\tools" the
                         // result is "C:\tools;<bin folder>".
-                        path = string.IsNullOrEmpty(path) ? eryphpackerBin : $"{path};{eryphpackerBin}";
+                        path = string.IsNullOrEmpty(path) ? packerBinPath : $"{path};{packerBinPath}";
                         Environment.SetEnvironmentVariable("PATH", path, EnvironmentVariableTarget.User);
                     }
                 }

@@ -108,7 +108,7 @@ public partial class InstallPowershellViewModel : InstallationViewModel
 
                     Messenger.Send(new PageStateChanged());
 
-                    const string scriptCreateVm = """
+                    const string installModulesScript = """
                                                   [CmdletBinding(DefaultParameterSetName = 'Default')]
 
                                                   param(
@@ -142,7 +142,7 @@ public partial class InstallPowershellViewModel : InstallationViewModel
                     // The script enables the gallery, then installs missing modules or updates
                     // present ones; a failed update continues rather than stopping the script. It
                     // returns false: module installs need no restart of the computer.
-                    await RunInstallationScript(scriptCreateVm, new Dictionary<string, object>(), true);
+                    await RunInstallationScript(installModulesScript, new Dictionary<string, object>(), true);
 
                     // On error the step falls back to None instead of staying at Install, so the
                     // page no longer shows it as in progress.

@@ -133,8 +133,8 @@ public abstract partial class CatletConfigViewModelBase(
                         {
                             CorrelationId = Guid.NewGuid()
                         }, localToken))
-                    .WaitForCompletionAsync<CatletConfigOperationResult>(opClient, localToken, eop =>
-                        { ParentResolveError = eop.StatusMessage; });
+                    .WaitForCompletionAsync<CatletConfigOperationResult>(opClient, localToken, failedOperation =>
+                        { ParentResolveError = failedOperation.StatusMessage; });
 
 
                 if (populateResult is not null)
@@ -158,7 +158,7 @@ public abstract partial class CatletConfigViewModelBase(
                         ShowSecrets = false
                     }, localToken))
                 .WaitForCompletionAsync<CatletConfigOperationResult>(opClient,
-                    localToken, eop => { ParentResolveError = eop.StatusMessage; });
+                    localToken, failedOperation => { ParentResolveError = failedOperation.StatusMessage; });
 
             var expandedConfig = expandResult?.Configuration;
             if (expandedConfig.HasValue)

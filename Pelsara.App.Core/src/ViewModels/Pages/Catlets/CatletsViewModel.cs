@@ -470,12 +470,12 @@ public class CatletsViewModel : PelsaraResourceViewModelBase<ObservableCatlet>,
             // The callback records the failed operation so its status message can be shown. A null
             // result without a recorded failure falls back to the generic message.
             Operation? failedOperation = null;
-            var executeOpResponse = await readLogOpResponse.WaitForCompletionAsync<ProvisioningLogOperationResult>(
+            var provisioningLog = await readLogOpResponse.WaitForCompletionAsync<ProvisioningLogOperationResult>(
                 operationsClient, CancellationToken, op => failedOperation = op);
 
-            if (executeOpResponse is not null)
+            if (provisioningLog is not null)
             {
-                content.RenderedLog = executeOpResponse.RenderedLog ?? "";
+                content.RenderedLog = provisioningLog.RenderedLog ?? "";
                 content.HasLog = !string.IsNullOrWhiteSpace(content.RenderedLog);
             }
             else

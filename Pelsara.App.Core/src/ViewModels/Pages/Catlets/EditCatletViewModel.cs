@@ -93,9 +93,9 @@ public partial class EditCatletViewModel : CatletConfigViewModelBase
     protected override void OnDeactivated()
     {
         // When this page is left, the hosting catlet list refreshes so that it shows any update.
-        if (Parent is CatletsViewModel details)
+        if (Parent is CatletsViewModel catletsVm)
         {
-            details.RefreshAll();
+            catletsVm.RefreshAll();
         }
 
         base.OnDeactivated();

@@ -836,8 +836,8 @@ public partial class NewCatletViewModel : CatletConfigViewModelBase,
                 return;
             }
 
-            var config = await _catletDeploymentService.GetDeploymentVariables(authored, CancellationToken);
-            DeployVariables = config
+            var variables = await _catletDeploymentService.GetDeploymentVariables(authored, CancellationToken);
+            DeployVariables = variables
                 .Select(DeployVariable.From)
                 .ToArray();
         }

@@ -178,13 +178,13 @@ public class ProjectDetailViewModel(
                     m.RoleName))
                 .ToArray();
 
-            var (configYaml, error) = configTask.Result;
+            var (networkConfig, error) = configTask.Result;
             _networkConfigError = error;
             // The view receives YAML text, not the config object. A null here, together with
             // _networkConfigError, tells the page the load failed rather than that the config is
             // empty.
-            _networkConfigYaml = configYaml != null
-                ? _projectService.SerializeNetworkConfigYaml(configYaml)
+            _networkConfigYaml = networkConfig != null
+                ? _projectService.SerializeNetworkConfigYaml(networkConfig)
                 : null;
         }
         catch (Exception ex)
