@@ -383,8 +383,7 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
 
             var endpoints = new EndpointLookup(_environment);
             var endpoint = endpoints.GetEndpoint("compute", credentials.Configuration);
-            var factory = new ComputeClientsFactory(options, endpoint);
-            return factory;
+            return new ComputeClientsFactory(options, endpoint);
         }
 
         private async void TrackingMonitoringCallback(object? state)
@@ -459,10 +458,10 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
                         continue;
                     }
 
-                    // Despite its name, isNew is true when the operation is already in the pending
+                    // alreadyPending is true when the operation is already in the pending
                     // map. The terminal-status check below applies only to operations not yet in
                     // pending.
-                    var isNew = _pendingOperations.ContainsKey(freshOperation.Id);
+                    var alreadyPending = _pendingOperations.ContainsKey(freshOperation.Id);
 
 
                     var pendingOp = CreateComputeOperation(freshOperation, _clientId);
@@ -470,7 +469,7 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
                     // If a first sighting is already Completed, Failed or Cancelled, it is
                     // untracked and sent straight to the completed set. It never appears in
                     // pending, so the UI gets no pending entry for work that had already finished.
-                    if (!isNew)
+                    if (!alreadyPending)
                     {
                         var ignore = false;
 
@@ -594,7 +593,7 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
                 ).ToArray();
 
             // The newest log entry by Timestamp supplies the message; with no entries it is empty.
-            var operationState =
+            var latestLogEntry =
                 operation.LogEntries?.Select(log => new Models.OperationLogEntry(log.Id, log.Message, log.Timestamp))
                     .OrderByDescending(x => x.Timestamp)
                     .FirstOrDefault();
@@ -611,7 +610,7 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
                 operation.StatusMessage,
                 resources,
                 ExtractTaskInfo(operation),
-                operationState?.Message ?? "",
+                latestLogEntry?.Message ?? "",
                 credentialsId,
                 operation.Created ?? DateTimeOffset.Now,
                 operation.EndedAt ?? (isDone ? DateTimeOffset.Now : null)
