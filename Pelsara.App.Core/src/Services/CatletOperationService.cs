@@ -61,7 +61,7 @@ public class CatletOperationService : ICatletOperationService
     /// <summary>
     /// Same contract as StartCatlet; the stop mode is sent in the request body.
     /// </summary>
-    public async Task<Operation> StopCatlet(string catletId, global::Pelsara.ComputeClient.Models.CatletStopMode stopMode)
+    public async Task<Operation> StopCatlet(string catletId, CatletStopMode stopMode)
     {
         var factory = GetClientsFactory();
         if (factory == null)
@@ -117,7 +117,7 @@ public class CatletOperationService : ICatletOperationService
 
         var options = new PelsaraComputeClientOptions(
             credentials,
-            global::Pelsara.ComputeClient.PelsaraComputeClientOptions.ServiceVersion.V2025_12_01_Preview);
+            PelsaraComputeClientOptions.ServiceVersion.V2025_12_01_Preview);
 
         options.Diagnostics.IsDistributedTracingEnabled = true;
         options.Diagnostics.IsLoggingEnabled = true;

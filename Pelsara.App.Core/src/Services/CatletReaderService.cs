@@ -147,7 +147,7 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
 
             var options = new PelsaraComputeClientOptions(
                 credentials,
-                global::Pelsara.ComputeClient.PelsaraComputeClientOptions.ServiceVersion.V2025_12_01_Preview);
+                PelsaraComputeClientOptions.ServiceVersion.V2025_12_01_Preview);
 
             options.Diagnostics.IsDistributedTracingEnabled = true;
             options.Diagnostics.IsLoggingEnabled = true;
@@ -177,7 +177,7 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
             _catlets.Swap(old =>
             {
                 var oldById = old.ToDictionary(c => c.Id);
-                var temp = catletList.Select(catlet =>
+                var newCatlets = catletList.Select(catlet =>
                 {
                     if (!oldById.TryGetValue(catlet.Id, out var oldCatlet))
                     {
@@ -211,7 +211,7 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
                     ? _operationMonitorService.GetPendingOperations(currentClientId)
                     : (IReadOnlyCollection<ComputeOperation>)Array.Empty<ComputeOperation>();
 
-                return FilterCatletsForPendingOperations(old, temp, pendingOps, currentClientId);
+                return FilterCatletsForPendingOperations(old, newCatlets, pendingOps, currentClientId);
             });
 
             // Send update - UI now shows name/status/IP
@@ -252,7 +252,7 @@ public class CatletReaderService : ICatletReaderService, IHasInitialize, IRecipi
 
             _messenger.Send(new CatletsChanged(false));
         }
-        catch (global::Pelsara.IdentityModel.Clients.AccessTokenException ex)
+        catch (AccessTokenException ex)
         {
             _logger.LogDebug(ex, "Invalid access token for client {@client}", currentClient);
             ClientAuthFailed = true;
