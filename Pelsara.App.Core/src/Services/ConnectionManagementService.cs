@@ -90,7 +90,7 @@ public class ConnectionManagementService : IConnectionManagementService
         // is otherwise left null rather than empty.
         var request = new NewClientRequestBody(name, BuildLocalScopes(allowIdentityManagement))
         {
-            Roles = isSuperAdmin ? new List<string> { "e5e83176-7543-4d01-baea-08a00ea064a6" } : null,
+            Roles = isSuperAdmin ? new List<string> { IdentityScopeCatalog.SuperAdminRoleId } : null,
         };
         var response = await clients.CreateAsync(request, cancellationToken);
         // A null payload is treated as failure because there is no id or key to persist.
@@ -130,7 +130,7 @@ public class ConnectionManagementService : IConnectionManagementService
         // super admin.
         var existingScopes = existing.AllowedScopes?.ToList() ?? new List<string>();
         var existingSuperAdmin = existing.Roles?.Any(r => string.Equals(
-            r, "e5e83176-7543-4d01-baea-08a00ea064a6", StringComparison.OrdinalIgnoreCase)) == true;
+            r, IdentityScopeCatalog.SuperAdminRoleId, StringComparison.OrdinalIgnoreCase)) == true;
         var covered = RequestCovered(existingScopes, existingSuperAdmin,
             BuildLocalScopes(allowIdentityManagement), isSuperAdmin);
         return new LocalClientConflict(existing.Id, existingScopes, existingSuperAdmin,
