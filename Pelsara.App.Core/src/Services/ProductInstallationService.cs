@@ -180,7 +180,7 @@ public class ProductInstallationService : IProductInstallationService
                 await using var fileStream = new FileStream(downloadPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
 
                 var totalRead = 0L;
-                var totalReads = 0L;
+                var readCount = 0L;
 
                 var buffer = new byte[8192];
                 var isMoreToRead = true;
@@ -195,11 +195,11 @@ public class ProductInstallationService : IProductInstallationService
                         await fileStream.WriteAsync(buffer, 0, read);
 
                         totalRead += read;
-                        totalReads++;
+                        readCount++;
 
                         // Reports progress every 1000 reads, roughly every 8 MB with full
                         // 8192-byte buffers. For example, 8,192,000 of 16,384,000 bytes gives 0.5.
-                        if (totalReads % 1000 == 0 && totalSize > 0)
+                        if (readCount % 1000 == 0 && totalSize > 0)
                         {
                             var progress = 1d * totalRead / totalSize;
                             state = state with { Progress = progress, Step = InstallationStep.Download};
