@@ -11,8 +11,6 @@ namespace Pelsara.App.Services;
 public class ModulesInfoService(IPowershellScriptHost powershellScriptHost, ILogger logger)
     : IModulesInfoService
 {
-    private IPowershellScriptHost powershellScriptHost = powershellScriptHost;
-    private ILogger logger = logger;
     private ProductState[] _modules;
 
     private readonly SemaphoreSlim _updateModulesLock = new(1);
