@@ -1,7 +1,7 @@
 namespace Pelsara.App.Services;
 
 /// <summary>
-/// Result of <see cref="IPelsaraZeroService.CheckAvailabilityAsync"/>.
+/// Result of <see cref="IPelsaraZeroNetworkService.CheckAvailability"/>.
 /// Tells the UI whether Hyper-V configurations can be imported, and where.
 /// </summary>
 /// <param name="ExeFound">pelsaraZero.exe is present on disk.</param>

@@ -1,7 +1,7 @@
 namespace Pelsara.App.Services;
 
 /// <summary>
-/// Thrown by <see cref="IPelsaraZeroService.ImportAsync"/> when pelsaraZero.exe is not
+/// Thrown by <see cref="IPelsaraZeroNetworkService.ImportProviderConfig"/> when pelsaraZero.exe is not
 /// available (not installed or service not running). This is a user-resolvable
 /// condition, not a programming error.
 /// </summary>
