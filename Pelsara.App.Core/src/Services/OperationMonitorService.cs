@@ -15,7 +15,7 @@ using LanguageExt;
 using Microsoft.Extensions.Logging;
 using static LanguageExt.Prelude;
 using static ListExtensions;
-using Environment = Pelsara.IdentityModel.Clients.IEnvironment;
+using IEnvironment = Pelsara.IdentityModel.Clients.IEnvironment;
 
 namespace Pelsara.App.Services;
 
@@ -23,14 +23,14 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
 {
     private readonly ConcurrentDictionary<string, MonitoringContext> _monitoringContexts;
     private IPelsaraConfigurationReaderService _configurationReader;
-    private Environment _environment;
+    private IEnvironment _environment;
     private IMessenger _messenger;
     private ILogger<OperationMonitorService> _logger;
     private const int TrackingDelaySeconds = 2;
 
     public OperationMonitorService(
         IPelsaraConfigurationReaderService configurationReader,
-        Environment environment,
+        IEnvironment environment,
         IMessenger messenger,
         ILogger<OperationMonitorService> logger)
     {
@@ -154,14 +154,14 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
         private readonly SemaphoreSlim _pollGate;
         private string _clientId;
         private IPelsaraConfigurationReaderService _configurationReader;
-        private Environment _environment;
+        private IEnvironment _environment;
         private ILogger _logger;
         private IMessenger _messenger;
 
         public MonitoringContext(
             string clientId,
             IPelsaraConfigurationReaderService configurationReader,
-            Environment environment,
+            IEnvironment environment,
             ILogger logger,
             IMessenger messenger)
         {
