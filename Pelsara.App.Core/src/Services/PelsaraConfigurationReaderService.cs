@@ -176,9 +176,9 @@ public class PelsaraConfigurationReaderService : IHasInitialize, IPelsaraConfigu
         {
             // Each configuration is read in turn. An exception thrown from any of these readers
             // aborts the whole refresh, and in that case the previous client list stays in place.
-            allClients.AddRange(GetClientOfConfiguration("default"));
-            allClients.AddRange(GetClientOfConfiguration("local"));
-            allClients.AddRange(GetClientOfConfiguration("zero"));
+            allClients.AddRange(GetClientsOfConfiguration("default"));
+            allClients.AddRange(GetClientsOfConfiguration("local"));
+            allClients.AddRange(GetClientsOfConfiguration("zero"));
 
             // This line assumes PelsaraClientId is not null. SetCurrentClient stores "" for no
             // client.
@@ -250,7 +250,7 @@ public class PelsaraConfigurationReaderService : IHasInitialize, IPelsaraConfigu
 
     }
 
-    private IEnumerable<PelsaraData.ClientWithConfiguration> GetClientOfConfiguration(string configuration)
+    private IEnumerable<PelsaraData.ClientWithConfiguration> GetClientsOfConfiguration(string configuration)
     {
         var reader = new ConfigStoresReader(_environment, configuration);
         var lookUp = new ClientCredentialsLookup(_environment);

@@ -49,16 +49,16 @@ public partial class TutorialService : ITutorialService
     {
         try
         {
-            var jsonLdMatches = GetJsonLdRegex().Match(htmlContent);
+            var jsonLdMatch = GetJsonLdRegex().Match(htmlContent);
             var tutorials = new List<Tutorial>();
 
             // Every ld+json script block is tried; one that fails to parse is logged and skipped
             // without dropping tutorials already collected.
-            for (; jsonLdMatches.Success; jsonLdMatches = jsonLdMatches.NextMatch())
+            for (; jsonLdMatch.Success; jsonLdMatch = jsonLdMatch.NextMatch())
             {
                 try
                 {
-                    var jsonText = jsonLdMatches.Groups[1].Value;
+                    var jsonText = jsonLdMatch.Groups[1].Value;
                     var jsonDoc = JsonNode.Parse(jsonText);
 
                     if (jsonDoc == null) continue;
