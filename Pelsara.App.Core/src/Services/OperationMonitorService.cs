@@ -458,8 +458,7 @@ public class OperationMonitorService : IOperationMonitorService, IDisposable
                         continue;
                     }
 
-                    // alreadyPending is true when the operation is already in the pending
-                    // map. The terminal-status check below applies only to operations not yet in
+                    // The terminal-status check below applies only to operations not yet in
                     // pending.
                     var alreadyPending = _pendingOperations.ContainsKey(freshOperation.Id);
 
